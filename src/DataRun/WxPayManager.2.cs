@@ -365,7 +365,7 @@ namespace DataRun
             WxPayAPI.WxPayConfig config = new WxPayAPI.WxPayConfig("DS_wxxcx");
             string appId = WxPayAPI.WxPayConfig.APPID;
             string secret = WxPayAPI.WxPayConfig.xcxSecret;
-            string url = "https://api.weixin.qq.com/cgi-bin/token?appid=" + appId + "&secret=" + secret + "&grant_type=client_credential";
+            string url = new SettingManager().WeChatApiHost + "/cgi-bin/token?appid=" + appId + "&secret=" + secret + "&grant_type=client_credential";
             HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(url);
             httpRequest.Method = "GET";
             // 获取微信返回的Response  

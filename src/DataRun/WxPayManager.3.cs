@@ -6,7 +6,7 @@ using System.Data;
 using System.IO;
 using System.Net;
 using System.Text;
-using ZALLEVIO.Tool;
+using ZHWYKJ.Tool;
 
 namespace DataRun
 {
@@ -24,7 +24,7 @@ namespace DataRun
             string appSecret = WxPayAPI.WxPayConfig.xcxSecret;
 
             //1.access_token是公众号的全局唯一接口调用凭据
-            string url = "https://api.weixin.qq.com/cgi-bin/token?appid=" + appId + "&secret=" + appSecret + "&grant_type=client_credential";
+            string url = new SettingManager().WeChatApiHost + "/cgi-bin/token?appid=" + appId + "&secret=" + appSecret + "&grant_type=client_credential";
 
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
             webRequest.Method = WxPayManager.method;
@@ -67,7 +67,7 @@ namespace DataRun
             string appSecret = WxPayAPI.WxPayConfig.APPSECRET;
 
             //1.access_token是公众号的全局唯一接口调用凭据
-            string url = "https://api.weixin.qq.com/cgi-bin/token?appid=" + appId + "&secret=" + appSecret + "&grant_type=client_credential";
+            string url = new SettingManager().WeChatApiHost + "/cgi-bin/token?appid=" + appId + "&secret=" + appSecret + "&grant_type=client_credential";
 
             HttpWebRequest webRequest = (HttpWebRequest)WebRequest.Create(url);
             webRequest.Method = WxPayManager.method;

@@ -13,7 +13,7 @@ namespace DataRun
     public partial class WxPayManager
     {
 
-        const string host = "https://wuliu.market.alicloudapi.com";
+        static readonly string host = new SettingManager().TranApiHost;
         const string path = "/kdi";
         const string method = "GET";
         const string appcode = "YOUR_APPCODE";

@@ -16,7 +16,7 @@ namespace DataRun
     /// <summary>
     /// 微信支付 管理类
     /// </summary>
-    public class WxPayManager
+    public partial class WxPayManager
     {
         // 数据库所在地址
         iniFile ini = new iniFile(Application.StartupPath + @"\setting.ini");        
@@ -279,16 +279,7 @@ namespace DataRun
         /// <returns></returns>
         public bool BulkToDB(DataTable dt, string targetTable, string[] colDt, string[] colTable)
         {
-            SettingManager sm = new SettingManager();
-            string sqlConn = string.Format(@"Data Source=(DESCRIPTION =  
-                                                                    (ADDRESS_LIST =  
-                                                                      (ADDRESS = (PROTOCOL = TCP)(HOST = {0})(PORT = 1521))  
-                                                                    )  
-                                                                    (CONNECT_DATA =  
-                                                                      (SERVICE_NAME = {1})  
-                                                                      (SERVER = DEDICATED)
-                                                                    )
-                                                                  );User Id={2};Password={3};", sm.ServerIP, sm.ServerName, sm.UserName, sm.UserPass);
+            string sqlConn = DBHelper.ConnectionString;
 
             OracleConnection ocn = new OracleConnection(sqlConn);
             OracleBulkCopy bulkCopy = new OracleBulkCopy(sqlConn, OracleBulkCopyOptions.UseInternalTransaction);

@@ -305,7 +305,7 @@ namespace DataRun
                         string flagPayment = dt.Rows[i]["FLAGPAYMENT"].ToString();
                         string userId = dt.Rows[i]["USER_ID"].ToString();
                         string orderId = dt.Rows[i]["ORDER_ID"].ToString();
-                        sql = string.Format("insert into DS_BILLREFUND (ID,TRANSACTIONID,TOTALFEE,REFUNDFEE,USER_ID,FLAGPAYMENT,TIMEREFUND) select max(ID)+1,'{0}','{1}','{2}','{3}','{4}',SYSDATE from DS_BILLREFUND", payTransactionId, payTotalFee, realFee, userId, flagPayment);
+                        sql = string.Format("insert into DS_BILLREFUND (ID,TRANSACTIONID,TOTALFEE,REFUNDFEE,USER_ID,FLAGPAYMENT,TRADENO,TIMEREFUND) select max(ID)+1,'{0}','{1}','{2}','{3}','{4}','{5}',SYSDATE from DS_BILLREFUND", payTransactionId, payTotalFee, realFee, userId, flagPayment, payTradeno);
                         string refundId = string.Empty;
                         DBHelper.ExecuteNonQueryRefund(sql, ref refundId);
                         List<string> sqlList = new List<string>();
@@ -374,7 +374,7 @@ namespace DataRun
                             continue;
                         }
                         //插入平台财务记录
-                        sql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},0,0,C.TOTAL_FEE,C.TOTAL_FEE+{0},max(cast(D.ID as decimal))+1,'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}','{13}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C where A.ID='{11}' and C.FLAG_PAYMENT='{12}'", realFee, "付款与订单金额不一致退款记录", userId, "0", "-" + realFee, "0", payTransactionId, refundId, flagPayment, "2", "用户退款", userId, flagPayment, "-" + realFee);
+                        sql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},0,0,C.TOTAL_FEE,C.TOTAL_FEE+{0},max(cast(D.ID as decimal))+1,'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}','{13}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C,DS_WARTER_PAY D where A.ID='{11}' and C.FLAG_PAYMENT='{12}' group by A.REMAINER,C.TOTAL_FEE", realFee, "付款与订单金额不一致退款记录", userId, "0", "-" + realFee, "0", payTransactionId, refundId, flagPayment, "2", "用户退款", userId, flagPayment, "-" + realFee);
                         sqlList.Add(sql);
                         sql = string.Format("update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, realFee);
                         sqlList.Add(sql);

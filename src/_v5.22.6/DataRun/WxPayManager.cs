@@ -269,11 +269,11 @@ namespace DataRun
 
                 //DS_SENDCODE
                 bool flag = false;
-                string strSql = string.Format("select count(*) from DS_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj);
+                string strSql = string.Format("select count(*) from DS_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj.ToString("yyyy-MM-dd HH:mm:ss"));
                 string countStr = DBHelper.ExecuteScalar(strSql);
                 if (!string.IsNullOrEmpty(countStr) && countStr != "0")
                 {
-                    strSql = string.Format("delete from DS_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj);
+                    strSql = string.Format("delete from DS_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj.ToString("yyyy-MM-dd HH:mm:ss"));
                     flag = DBHelper.ExecuteNonQuery(strSql);
                     if (!flag)
                     {
@@ -288,11 +288,11 @@ namespace DataRun
 
                 //T_SENDCODE
                 countStr = "";
-                strSql = string.Format("select count(*) from T_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj);
+                strSql = string.Format("select count(*) from T_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj.ToString("yyyy-MM-dd HH:mm:ss"));
                 countStr = DBHelper.ExecuteScalar(strSql);
                 if (!string.IsNullOrEmpty(countStr) && countStr != "0")
                 {
-                    strSql = string.Format("delete from T_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj);
+                    strSql = string.Format("delete from T_SENDCODE where JLH<>0 and TIMECREATE<=to_date('{0}','YYYY-MM-DD HH24:MI:SS') ", dtSj.ToString("yyyy-MM-dd HH:mm:ss"));
                     flag = DBHelper.ExecuteNonQuery(strSql);
                     if (!flag)
                     {
@@ -733,6 +733,70 @@ namespace DataRun
                 error = null;
             }
 
+        }
+
+        /// <summary>
+        /// ffmpeg读取视频的宽、高和旋转角度，读不到时为0
+        /// </summary>
+        private void GetMovWidthAndHeight(string ffmpeg, string videoPath, out int width, out int height, out int rotate)
+        {
+            width = 0;
+            height = 0;
+            rotate = 0;
+            System.Diagnostics.Process proc = new System.Diagnostics.Process();
+            proc.StartInfo.FileName = ffmpeg;
+            proc.StartInfo.UseShellExecute = false;
+            proc.StartInfo.RedirectStandardError = true;
+            proc.StartInfo.CreateNoWindow = true;
+            proc.StartInfo.Arguments = " -i \"" + videoPath + "\"";
+            proc.Start();
+            string info = proc.StandardError.ReadToEnd();
+            proc.WaitForExit();
+            proc.Dispose();
+
+            var size = System.Text.RegularExpressions.Regex.Match(info, @"Stream #.*Video:.*?\b(\d{2,5})x(\d{2,5})\b");
+            if (size.Success)
+            {
+                width = Convert.ToInt32(size.Groups[1].Value);
+                height = Convert.ToInt32(size.Groups[2].Value);
+            }
+            //旋转拍摄的视频：displaymatrix: rotation of -90.00 degrees
+            var matrix = System.Text.RegularExpressions.Regex.Match(info, @"rotation of (-?\d+(\.\d+)?) degrees");
+            if (matrix.Success)
+            {
+                int degrees = (int)Math.Round(double.Parse(matrix.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
+                rotate = ((-degrees) % 360 + 360) % 360;
+            }
+        }
+
+        /// <summary>
+        /// 图片按角度（90的倍数）顺时针旋转，覆盖原图
+        /// </summary>
+        private void KiRotate(string imagePath, int angle)
+        {
+            System.Drawing.RotateFlipType type;
+            switch ((angle % 360 + 360) % 360)
+            {
+                case 90:
+                    type = System.Drawing.RotateFlipType.Rotate90FlipNone;
+                    break;
+                case 180:
+                    type = System.Drawing.RotateFlipType.Rotate180FlipNone;
+                    break;
+                case 270:
+                    type = System.Drawing.RotateFlipType.Rotate270FlipNone;
+                    break;
+                default:
+                    return;
+            }
+            System.Drawing.Bitmap bitmap;
+            using (System.Drawing.Image image = System.Drawing.Image.FromFile(imagePath))
+            {
+                bitmap = new System.Drawing.Bitmap(image);
+            }
+            bitmap.RotateFlip(type);
+            bitmap.Save(imagePath, System.Drawing.Imaging.ImageFormat.Jpeg);
+            bitmap.Dispose();
         }
     }
 }

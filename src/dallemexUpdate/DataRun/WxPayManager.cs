@@ -8,7 +8,7 @@ using Mydb;
 
 namespace DataRun
 {
-    public class WxPayManager
+    public partial class WxPayManager
     {
 
         /// <summary>
@@ -390,8 +390,14 @@ namespace DataRun
                         string payment_no = dt.Rows[0]["payment_no"].ToString();
                         //将金额单位由分变成元，保留两位小数
                         string cmmsAmt = (Convert.ToDecimal(dt.Rows[0]["cmms_amt"]) / 100).ToString();
-                        sql = string.Format("update DS_BILLCASH set STATUS='{0}',CMMSAMT='{1}',REASON='{2}',PAYMENTNO='{3}',TIMESUCCESSto_date('{6}','YYYY-MM-DD HH24:MI:SS')");
+                        sql = string.Format("update DS_BILLCASH set STATUS='{0}',CMMSAMT='{1}',REASON='{2}',PAYMENTNO='{3}',FLAGPAYBANK='{5}',TIMESUCCESS=to_date('{6}','YYYY-MM-DD HH24:MI:SS') where TRADENO='{4}'",
+                            result_code, cmmsAmt, return_msg, payment_no, tranNo, "1", DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss"));
                         sqlList.Add(sql);
+                        if (DBHelper.ExecuteNonQueryNum(sqlList) <= 0)
+                        {
+                            setError("DS", "TRADENO_" + tranNo, "wx_DS_PayBank", "提现成功，sql运行失败", sql);
+                            WriteLog.AddErrorLog("CashApply", "------提现成功，sql运行失败，请及时处理：" + sql);
+                        }
                     }
                     else
                     {

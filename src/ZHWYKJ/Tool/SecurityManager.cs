@@ -1,0 +1,84 @@
+using System;
+using System.Security.Cryptography;
+using System.Text;
+using Org.BouncyCastle.Pkcs;
+using Org.BouncyCastle.Security;
+using Org.BouncyCastle.X509;
+
+namespace ZHWYKJ.Tool
+{
+    /// <summary>
+    /// 加密工具
+    /// </summary>
+    public static class SecurityManager
+    {
+        private const string ALLCHAR = "0123456789abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ";
+
+        /// <summary>
+        /// 生成RSA密钥对（.NET XML 格式）
+        /// </summary>
+        public static RSAKey RSAGenerateKeysDotNet()
+        {
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider(2048))
+            {
+                return new RSAKey { PrivateKey = rsa.ToXmlString(true), PublicKey = rsa.ToXmlString(false) };
+            }
+        }
+
+        /// <summary>
+        /// .NET XML 私钥转为 PKCS#8（Base64），Java、PHP 使用
+        /// </summary>
+        public static string RSAPrivateKeyXmlToPkcs8(string privateKeyXml)
+        {
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(privateKeyXml);
+                var keyPair = DotNetUtilities.GetRsaKeyPair(rsa.ExportParameters(true));
+                return Convert.ToBase64String(PrivateKeyInfoFactory.CreatePrivateKeyInfo(keyPair.Private).GetEncoded());
+            }
+        }
+
+        /// <summary>
+        /// .NET XML 公钥转为 Java 的 X.509 格式（Base64）
+        /// </summary>
+        public static string RSAPublicKeyDotNet2Java(string publicKeyXml)
+        {
+            using (RSACryptoServiceProvider rsa = new RSACryptoServiceProvider())
+            {
+                rsa.FromXmlString(publicKeyXml);
+                var publicKey = DotNetUtilities.GetRsaPublicKey(rsa.ExportParameters(false));
+                return Convert.ToBase64String(SubjectPublicKeyInfoFactory.CreateSubjectPublicKeyInfo(publicKey).GetEncoded());
+            }
+        }
+
+        /// <summary>
+        /// 指定长度的随机字母数字串
+        /// </summary>
+        public static string GenerateString(int length)
+        {
+            StringBuilder sb = new StringBuilder();
+            using (RNGCryptoServiceProvider ran = new RNGCryptoServiceProvider())
+            {
+                byte[] buffer = new byte[4];
+                for (int i = 0; i < length; i++)
+                {
+                    ran.GetBytes(buffer);
+                    sb.Append(ALLCHAR[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)ALLCHAR.Length)]);
+                }
+            }
+            return sb.ToString();
+        }
+
+        /// <summary>
+        /// 加盐MD5：返回"盐:MD5(密码+盐)"，盐在第一个":"前，验证时取出盐再算一次
+        /// </summary>
+        public static string MD5EncryptSalt(string password, string salt)
+        {
+            using (MD5 md5 = MD5.Create())
+            {
+                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(password + salt));
+                return salt + ":" + BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
+            }
+        }
+    }
+}
