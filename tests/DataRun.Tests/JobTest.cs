@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Data;
 using System.Diagnostics;
 using System.IO;
+using System.Threading;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Npgsql;
@@ -116,8 +117,16 @@ namespace DataRun.Tests
                 RedirectStandardOutput = true
             });
             webApi.StandardOutput.ReadLine();
-            webApi.OutputDataReceived += (sender, e) => { lock (WebApiLog) { WebApiLog.Add(e.Data); } };
-            webApi.BeginOutputReadLine();
+            new Thread(() =>
+            {
+                for (string line; (line = webApi.StandardOutput.ReadLine()) != null;)
+                {
+                    lock (WebApiLog)
+                    {
+                        WebApiLog.Add(line);
+                    }
+                }
+            }) { IsBackground = true }.Start();
             AppDomain.CurrentDomain.DomainUnload += (sender, e) => webApi.Kill();
         }
     }
