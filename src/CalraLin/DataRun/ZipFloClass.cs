@@ -49,7 +49,6 @@ namespace DataRun
                      fs.Close();
                      fs.Dispose();
                      GC.Collect();// (垃圾回收)，强制系统清除文件缓存
-                     GC.WaitForFullGCComplete();// 卡住当前的线程，直到 .NET framework 完成像垃圾回收这类背景
                  }
              }
              catch (Exception ex)
