@@ -62,10 +62,6 @@ namespace Oracle.DataAccess.Client
         }
     }
 
-    public class OracleParameterCollection : List<OracleParameter>
-    {
-    }
-
     public class OracleConnection : IDisposable
     {
         internal readonly NpgsqlConnection Connection;
@@ -134,7 +130,7 @@ namespace Oracle.DataAccess.Client
         }
     }
 
-    public class OracleCommand : IDisposable
+    public class OracleCommand
     {
         private readonly OracleConnection connection;
 
@@ -149,7 +145,7 @@ namespace Oracle.DataAccess.Client
         // false (ODP.NET's default): parameters are bound in the order their placeholders appear
         public bool BindByName { get; set; }
 
-        public OracleParameterCollection Parameters { get; } = new OracleParameterCollection();
+        public List<OracleParameter> Parameters { get; } = new List<OracleParameter>();
 
         public int ExecuteNonQuery()
         {
@@ -177,10 +173,6 @@ namespace Oracle.DataAccess.Client
                 command.Parameters.Add(Parameters[i].ToNpgsql(name));
             }
             return command;
-        }
-
-        public void Dispose()
-        {
         }
     }
 
@@ -219,12 +211,12 @@ namespace Oracle.DataAccess.Client
 
     public class OracleBulkCopy
     {
-        private readonly string connectionString;
+        private readonly OracleConnection connection;
         private readonly OracleBulkCopyOptions options;
 
         public OracleBulkCopy(string connectionString, OracleBulkCopyOptions options)
         {
-            this.connectionString = connectionString;
+            connection = new OracleConnection(connectionString);
             this.options = options;
         }
 
@@ -238,33 +230,31 @@ namespace Oracle.DataAccess.Client
 
         public void WriteToServer(DataTable table)
         {
-            using (OracleConnection connection = new OracleConnection(connectionString))
+            connection.Open();
+            NpgsqlTransaction transaction = options == OracleBulkCopyOptions.UseInternalTransaction ? connection.Connection.BeginTransaction() : null;
+            string sql = string.Format("insert into {0} ({1}) values ({2})", DestinationTableName,
+                string.Join(",", ColumnMappings.Select(m => m.Value)), string.Join(",", ColumnMappings.Select((m, i) => "@p" + i)));
+            foreach (DataRow row in table.Rows)
             {
-                connection.Open();
-                NpgsqlTransaction transaction = options == OracleBulkCopyOptions.UseInternalTransaction ? connection.Connection.BeginTransaction() : null;
-                string sql = string.Format("insert into {0} ({1}) values ({2})", DestinationTableName,
-                    string.Join(",", ColumnMappings.Select(m => m.Value)), string.Join(",", ColumnMappings.Select((m, i) => "@p" + i)));
-                foreach (DataRow row in table.Rows)
+                using (NpgsqlCommand command = new NpgsqlCommand(sql, connection.Connection))
                 {
-                    using (NpgsqlCommand command = new NpgsqlCommand(sql, connection.Connection))
+                    command.CommandTimeout = BulkCopyTimeout;
+                    for (int i = 0; i < ColumnMappings.Count; i++)
                     {
-                        command.CommandTimeout = BulkCopyTimeout;
-                        for (int i = 0; i < ColumnMappings.Count; i++)
-                        {
-                            command.Parameters.Add(new OracleParameter(":p" + i, row[ColumnMappings[i].Key]).ToNpgsql("p" + i));
-                        }
-                        command.ExecuteNonQuery();
+                        command.Parameters.Add(new OracleParameter(":p" + i, row[ColumnMappings[i].Key]).ToNpgsql("p" + i));
                     }
+                    command.ExecuteNonQuery();
                 }
-                if (transaction != null)
-                {
-                    transaction.Commit();
-                }
+            }
+            if (transaction != null)
+            {
+                transaction.Commit();
             }
         }
 
         public void Close()
         {
+            connection.Dispose();
         }
     }
 

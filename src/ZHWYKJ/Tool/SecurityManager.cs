@@ -56,17 +56,7 @@ namespace ZHWYKJ.Tool
         /// </summary>
         public static string GenerateString(int length)
         {
-            StringBuilder sb = new StringBuilder();
-            using (RNGCryptoServiceProvider ran = new RNGCryptoServiceProvider())
-            {
-                byte[] buffer = new byte[4];
-                for (int i = 0; i < length; i++)
-                {
-                    ran.GetBytes(buffer);
-                    sb.Append(ALLCHAR[(int)(BitConverter.ToUInt32(buffer, 0) % (uint)ALLCHAR.Length)]);
-                }
-            }
-            return sb.ToString();
+            return new DataRun.WxPayManager().GenerateString(length, ALLCHAR);
         }
 
         /// <summary>
