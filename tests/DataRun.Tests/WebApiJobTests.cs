@@ -1,3 +1,5 @@
+using System.Data;
+using System.Diagnostics;
 using System.Linq;
 using System.Threading;
 using Xunit;
@@ -31,6 +33,29 @@ namespace DataRun.Tests
             Assert.Equal(0, Run(job).ExitCode);
 
             Assert.Equal(appId + ":7200", Scalar("select string_agg(TOKEN_APP_ID || ':' || EXPIRES_IN, ',') from DS_ACCESS_TOKEN where ACCESS_TOKEN <> 'old' and TIME_UPDATE is not null"));
+        }
+
+        [Fact]
+        public void StartedWithoutArgumentsEachTokenJobStoresItsOwnAppsToken()
+        {
+            Exec("insert into DS_ACCESS_TOKEN values ('wx-xcx', 'old', 0, null), ('wx-jzt', 'old', 0, null), ('wx-app', 'old', 0, null)");
+            Gateway("wxpay.json", Accounts);
+            WebApi(new { apps = Apps });
+
+            using (Process scheduler = Process.Start(new ProcessStartInfo("mono", "DataRun.exe") { WorkingDirectory = Dir, UseShellExecute = false, RedirectStandardOutput = true }))
+            {
+                for (int i = 0; i < 100 && Scalar("select count(*) from DS_ACCESS_TOKEN where TIME_UPDATE is null") != "0"; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Thread.Sleep(1000);
+                scheduler.Kill();
+            }
+
+            foreach (DataRow row in Rows("select TOKEN_APP_ID, ACCESS_TOKEN from DS_ACCESS_TOKEN").Rows)
+            {
+                Assert.Contains(WebApiLines(), l => l.Contains("appid=" + row[0] + "&") && l.Contains("\"access_token\":\"" + row[1] + "\""));
+            }
         }
 
         [Fact]

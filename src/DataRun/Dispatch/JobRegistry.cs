@@ -1,12 +1,15 @@
+using System;
 using FluentScheduler;
 
 namespace DataRun
 {
     /// <summary>
-    /// 定时任务：每个任务一个新的 WxPayManager，上次未结束时不再启动
+    /// 定时任务：每个任务一个新的 WxPayManager，上次未结束时不再启动；任务依次运行（WxPayConfig 的商户号、appid 是静态的）
     /// </summary>
     public class JobRegistry : Registry
     {
+        private readonly object jobLock = new object();
+
         public JobRegistry()
         {
             NonReentrantAsDefault();
@@ -51,6 +54,20 @@ namespace DataRun
             Schedule(() => new WxPayManager().DS_PlatformDay()).WithName("DS_PlatformDay").ToRunEvery(1).Days().At(1, 0);
             Schedule(() => new WxPayManager().CaculateStar()).WithName("CaculateStar").ToRunEvery(1).Days().At(2, 0);
             Schedule(() => new WxPayManager().Garden_ProuductDay()).WithName("Garden_ProuductDay").ToRunEvery(1).Days().At(3, 0);
+        }
+
+        /// <summary>
+        /// 另一个任务运行时，到时的任务等它结束再运行
+        /// </summary>
+        private new Schedule Schedule(Action job)
+        {
+            return base.Schedule(() =>
+            {
+                lock (jobLock)
+                {
+                    job();
+                }
+            });
         }
     }
 }
