@@ -174,10 +174,11 @@ namespace WxPayAPI
                 ? (string)o["transaction_id"] == transactionId : !string.IsNullOrEmpty(outTradeNo) && (string)o["out_trade_no"] == outTradeNo);
         }
 
+        // amounts are whole fen: one with a decimal part is read as 0, which every call refuses
         internal static decimal Fen(string fee)
         {
             decimal value;
-            return decimal.TryParse(fee, NumberStyles.Number, CultureInfo.InvariantCulture, out value) ? value : 0;
+            return decimal.TryParse(fee, NumberStyles.AllowLeadingSign, CultureInfo.InvariantCulture, out value) ? value : 0;
         }
 
         internal static string NewNo(string prefix)

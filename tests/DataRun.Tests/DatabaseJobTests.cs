@@ -56,9 +56,10 @@ namespace DataRun.Tests
         public void RefundCloseAgreesLateRefundsAndClosesLateExchanges()
         {
             Exec(PaidOrder + @"
-                insert into DS_ORDERLIST (ID, ORDER_ID, SHOP_ID, USER_ID, SHANGPIN_ID, SHANGPIN_PRICE, SHANGPIN_NUM, FLAGSTATE) values (201, 100, 3, 5, 9, 0, 1, 2);
+                insert into DS_ORDERLIST (ID, ORDER_ID, SHOP_ID, USER_ID, SHANGPIN_ID, SHANGPIN_PRICE, SHANGPIN_NUM, FLAGSTATE) values (201, 100, 3, 5, 9, 0, 1, 2), (202, 100, 3, 5, 9, 20, 1, 0);
                 insert into DS_ORDERREFUND (ID, USER_ID, SHOP_ID, ORDERLIST_ID, FLAGORDERREFUND, REFUNFLAG, REFUNDFEE, TIMEWRITE) values
-                    (1, 5, 3, 200, 0, 0, 50, localtimestamp - interval '6 days'), (2, 5, 3, 201, 2, null, 0, localtimestamp - interval '6 days')");
+                    (1, 5, 3, 200, 0, 0, 50, localtimestamp - interval '6 days'), (2, 5, 3, 201, 2, null, 0, localtimestamp - interval '6 days'),
+                    (3, 5, 3, 202, 0, 0, 45, localtimestamp - interval '6 days')");
 
             Run("wx_orderRefundClose");
 
@@ -67,16 +68,28 @@ namespace DataRun.Tests
             Assert.Equal("200,201", Scalar("select string_agg(ORDERLIST_ID::text, ',' order by ORDERLIST_ID) from DS_ORDERREFUND where FLAGORDERREFUND = 15"));
             Assert.Equal("11", Scalar("select FLAGSTATE from DS_ORDERLIST where ID = 201"));
             Assert.Equal("1", Scalar("select count(*) from DS_EVALUATE where ORDER_ID = 100 and SHANGPIN_ID = 9"));
+            Assert.Equal("2", Scalar("select count(*) from DS_BILLREFUND"));
+            Assert.Equal("ORDERLIST_ID_202:退款金额不能超过订单金额", Scalar("select string_agg(ERRORSIGN || ':' || ERRORMSG, ',') from ALL_ERRORLOG"));
         }
 
         [Fact]
         public void AFailedTransactionWritesNothingIsRetriedAndReported()
         {
+            // the database refuses the last statement of the transaction, the evaluation
             Exec(PaidOrder + @"
-                update DS_ORDERLIST set SHANGPIN_NUM = null;
+                create or replace function REFUSE() returns trigger language plpgsql as $$ begin raise exception 'refused'; end $$;
+                create or replace trigger REFUSE before insert on DS_EVALUATE for each row execute function REFUSE();
                 insert into DS_ORDERREFUND (ID, USER_ID, SHOP_ID, ORDERLIST_ID, FLAGORDERREFUND, REFUNFLAG, REFUNDFEE, TIMEWRITE) values (1, 5, 3, 200, 0, 0, 50, localtimestamp - interval '6 days')");
 
-            string output = Run("wx_orderRefundClose").Output;
+            string output;
+            try
+            {
+                output = Run("wx_orderRefundClose").Output;
+            }
+            finally
+            {
+                Exec("drop trigger REFUSE on DS_EVALUATE; drop function REFUSE()");
+            }
 
             Assert.Equal(2, Regex.Matches(output, "DBHelper-ExecuteNonQueryNum").Count);
             Assert.Equal("1", Scalar("select count(*) from DS_BILLREFUND"));

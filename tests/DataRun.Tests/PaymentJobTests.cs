@@ -132,7 +132,8 @@ namespace DataRun.Tests
         [Fact]
         public void TheRefundChainRefundsAndFinishesTheOrder()
         {
-            Exec(Orders + "insert into DS_ORDERREFUND (ID, USER_ID, SHOP_ID, ORDERLIST_ID, FLAGORDERREFUND, REFUNFLAG, REFUNDFEE, TIMEWRITE) values (1, 5, 3, 200, 0, 0, 50, localtimestamp - interval '6 days')");
+            Exec(Orders + @"insert into DS_ORDERREFUND (ID, USER_ID, SHOP_ID, ORDERLIST_ID, FLAGORDERREFUND, REFUNFLAG, REFUNDFEE, TIMEWRITE) values (1, 5, 3, 200, 0, 0, 50, localtimestamp - interval '6 days');
+                            insert into DS_ORDERREFUND (ID, ORDERLIST_ID, FLAGORDERREFUND, GROUP_REFUND_FLAG) values (9, 202, 3, 2)");
             Gateway("wxpay.json", WxOrders);
 
             Run("wx_orderRefundClose", "wx_orderRefundConfirm", "wx_orderRefundQueryConfirm");
@@ -143,7 +144,7 @@ namespace DataRun.Tests
             Assert.Equal("1|6|50.00|0.00|30.00", Scalar("select FLAGREFUND || '|' || FLAGORDER || '|' || REFUNDFEE || '|' || REFUNDFEEUNDER || '|' || REFUNDFEE_SUPPLY from DS_ORDER where ID = 100"));
             Assert.Equal("6|4|50.00", Scalar("select FLAGSTATE || '|' || FLAGAFTER || '|' || REFUNDFEE from DS_ORDERLIST where ID = 200"));
             Assert.Equal("1|50.00", Scalar("select FLAGREFUND || '|' || REFUNDFEE from DS_BILLPAYMENT where ID = 300"));
-            Assert.Equal("16", Scalar("select FLAGORDERREFUND from DS_ORDERREFUND where ID = (select max(ID) from DS_ORDERREFUND)"));
+            Assert.Equal("16|1", Scalar("select FLAGORDERREFUND || '|' || GROUP_REFUND_FLAG from DS_ORDERREFUND where ID = (select max(ID) from DS_ORDERREFUND)"));
         }
 
         [Fact]
@@ -154,20 +155,22 @@ namespace DataRun.Tests
             Gateway("wxpay.json", WxOrders);
 
             Run("wx_orderRefundConfirmALL");
+            Run("wx_orderRefundConfirmALL");
 
-            JToken refund = Gateway("wxpay.json").SelectToken("accounts.DS_wxxcx.orders[0].refunds[0]");
+            JToken refund = Gateway("wxpay.json").SelectToken("accounts.DS_wxxcx.orders[0].refunds").Single();
             Assert.Equal("2|5000", (string)refund["out_refund_no"] + "|" + (string)refund["refund_fee"]);
-            Assert.Equal("1|" + (string)refund["refund_id"] + "|50.00", Scalar("select FLAGCONFIRM || '|' || REFUNDID || '|' || REFUNDFEE from DS_BILLREFUND where ID = 2 and TRADENO = 'T100'"));
+            Assert.Equal("1|" + (string)refund["refund_id"] + "|50.00", Scalar("select string_agg(FLAGCONFIRM || '|' || coalesce(REFUNDID, '') || '|' || REFUNDFEE, ',') from DS_BILLREFUND where ID > 1"));
+            Assert.Equal("1|50.00", Scalar("select FLAGREFUND || '|' || REFUNDFEE from DS_BILLPAYMENT where ID = 300"));
             Assert.Equal("6|50.00,6|50.00", Scalar("select string_agg(FLAGORDER || '|' || REFUNDTRANFEE, ',') from DS_ORDER where TRADENO = 'T100'"));
             Assert.Equal("6,6", Scalar("select string_agg(FLAGSTATE::text, ',') from DS_ORDERLIST where ORDER_ID in (100, 101)"));
             Assert.Equal("950.00", Scalar("select TOTAL_FEE from DS_PLATFORM_ACCOUNT where FLAG_PAYMENT = 'DS_wxxcx'"));
-            Assert.Equal("-50.00|WX100", Scalar("select FEE || '|' || PAYMENT_ID from DS_WARTER_PAY where ID = 2"));
+            Assert.Equal("-50.00|WX100|1000.00/950.00|0.00/0.00", Scalar("select FEE || '|' || PAYMENT_ID || '|' || EARNING_BEFORE || '/' || EARNING || '|' || REMAINER_BEFORE || '/' || REMAINER from DS_WARTER_PAY where ID > 1"));
         }
 
         [Fact]
         public void DS_CashPaysAnApprovedWithdrawalOnce()
         {
-            Exec("insert into DS_BILLCASH (USERID, TRADENO, BANKNO, TRUENAME, FEE, FLAGPAYMENT, FLAGAPPROVED, FLAGPAYBANK, FLAGCASH) values (5, 'C1', '6222', '张三', 100, 'DS_wxxcx', 1, 0, 'WeChat')");
+            Exec("insert into DS_BILLCASH (USERID, TRADENO, BANKNO, TRUENAME, FEE, FLAGPAYMENT, FLAGAPPROVED, FLAGPAYBANK, FLAGCASH) values (5, 'C1', '6222', '张三', 50.50, 'DS_wxxcx', 1, 0, 'WeChat')");
             Gateway("wxpay.json", WxOrders);
 
             Run("DS_Cash");
@@ -175,7 +178,7 @@ namespace DataRun.Tests
 
             JToken[] transfers = Gateway("wxpay.json").SelectTokens("accounts.DS_wxxcx.transfers[*]").ToArray();
             Assert.Single(transfers);
-            Assert.Equal("C1|10000", (string)transfers[0]["partner_trade_no"] + "|" + (string)transfers[0]["amount"]);
+            Assert.Equal("C1|5050", (string)transfers[0]["partner_trade_no"] + "|" + (string)transfers[0]["amount"]);
             Assert.Equal("1|SUCCESS|1.00|" + (string)transfers[0]["payment_no"], Scalar("select FLAGPAYBANK || '|' || STATUS || '|' || CMMSAMT || '|' || PAYMENTNO from DS_BILLCASH where TIMESUCCESS is not null"));
         }
 

@@ -105,7 +105,7 @@ namespace DataRun
                 strSqlCommand = string.Format("select * from (select REFUNDFEE from DS_ORDERREFUND where ORDERLIST_ID='{0}' and SHOP_ID='{1}' and REFUNFLAG='{2}' order by ID desc) where ROWNUM=1", SqlText(orderListId), SqlText(shopId),reFlag);
                 string refundFeeWx = Mydb.DBHelper.ExecuteScalar(strSqlCommand);
                 var commandList = new List<String>();
-                if (Convert.ToDecimal(refundFee)+Convert.ToDecimal(refundCanZero) > Convert.ToDecimal(allPrice) && Convert.ToDecimal(refundFeeWx) <= Convert.ToDecimal(shangpinPrice) * Convert.ToInt32(shangpinNum) + Convert.ToDecimal(transportPrice))
+                if (Convert.ToDecimal(refundFee)+Convert.ToDecimal(refundCanZero) > Convert.ToDecimal(allPrice) || Convert.ToDecimal(refundFeeWx) > Convert.ToDecimal(shangpinPrice) * Convert.ToInt32(shangpinNum) + Convert.ToDecimal(transportPrice))
                 {
                     setError("DS","ORDERLIST_ID_"+orderListId, "wx_orderRefund", "退款金额不能超过订单金额", "orderListId" + orderListId+"-----userId：" + userId+"-----shopId：" + shopId);
                     WriteLog.AddErrorLog("wx_orderRefund", "退款金额不能超过订单金额----orderListId:" + orderListId + "-----userId:" + userId + "-----shopId:" + shopId + "------flagReund:" + flagReund + "-----refundFee:" + refundFeeWx + "-----allPrice:" + allPrice);

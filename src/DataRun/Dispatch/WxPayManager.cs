@@ -75,7 +75,7 @@ namespace DataRun
                             //判断是否有买家发起退款申请
                             sql =
                                 string.Format(
-                                    @"select * from (select SHOP_USERID,GROUP_REFUND_FLAG from DS_ORDERREFUND where FLAGORDERREFUND='3' order by ID desc) where rownum=1");
+                                    @"select * from (select SHOP_USERID,GROUP_REFUND_FLAG from DS_ORDERREFUND where ORDERLIST_ID='{0}' and FLAGORDERREFUND='3' order by ID desc) where rownum=1", ORDERLIST_ID);
                         }
                         else if (FLAGSTATE == "1")
                         {
@@ -83,7 +83,7 @@ namespace DataRun
                             FLAGCONFIRM = "7";
                             sql =
                                 string.Format(
-                                    @"select * from (select SHOP_USERID,GROUP_REFUND_FLAG from DS_ORDERREFUND where FLAGORDERREFUND='8' order by ID desc) where rownum=1");
+                                    @"select * from (select SHOP_USERID,GROUP_REFUND_FLAG from DS_ORDERREFUND where ORDERLIST_ID='{0}' and FLAGORDERREFUND='8' order by ID desc) where rownum=1", ORDERLIST_ID);
                         }
                         else
                         {
@@ -290,13 +290,14 @@ namespace DataRun
             try
             {
                 //查询待全额退款的付款记录
-                string sql = string.Format(@"select ID,TRANSACTIONID,TOTALFEE,TRADENO,USER_ID,FLAGPAYMENT,ORDER_ID  from DS_BILLPAYMENT where FLAGCONFIRM='2'"
+                string sql = string.Format(@"select ID,TRANSACTIONID,TOTALFEE,TRADENO,USER_ID,FLAGPAYMENT,ORDER_ID  from DS_BILLPAYMENT where FLAGCONFIRM='2' and FLAGREFUND='0'"
                     );
                 DataTable dt = DBHelper.ExecuteSelectCommand(sql);
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
                     try
                     {
+                        string payId = dt.Rows[i]["ID"].ToString();
                         //总交易号
                         string payTransactionId = dt.Rows[i]["TRANSACTIONID"].ToString();
                         string payTradeno = dt.Rows[i]["TRADENO"].ToString();
@@ -374,12 +375,16 @@ namespace DataRun
                             continue;
                         }
                         //插入平台财务记录
-                        sql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER-{0},0,0,C.TOTAL_FEE,C.TOTAL_FEE+{0},max(cast(D.ID as decimal))+1,'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}','{13}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C,DS_WARTER_PAY D where A.ID='{11}' and C.FLAG_PAYMENT='{12}' group by A.REMAINER,C.TOTAL_FEE", realFee, "付款与订单金额不一致退款记录", userId, "0", "-" + realFee, "0", payTransactionId, refundId, flagPayment, "2", "用户退款", userId, flagPayment, "-" + realFee);
+                        sql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,PAYMENT_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER,0,0,C.TOTAL_FEE,C.TOTAL_FEE-{0},max(cast(D.ID as decimal))+1,'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}','{13}',SYSDATE from DS_USER A,DS_PLATFORM_ACCOUNT C,DS_WARTER_PAY D where A.ID='{11}' and C.FLAG_PAYMENT='{12}' group by A.REMAINER,C.TOTAL_FEE", realFee, "付款与订单金额不一致退款记录", userId, "0", "-" + realFee, "0", payTransactionId, refundId, flagPayment, "2", "用户退款", userId, flagPayment, "-" + realFee);
                         sqlList.Add(sql);
                         sql = string.Format("update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, realFee);
                         sqlList.Add(sql);
 
                         sql = string.Format("update DS_BILLREFUND set REFUNDID='{3}',FLAGCONFIRM='{4}',TIMECHECK=SYSDATE where TRANSACTIONID='{0}' and TRADENO='{1}' and ID='{2}' ", payTransactionId, payTradeno, refundId, refundIdWx, "1");
+                        sqlList.Add(sql);
+
+                        //付款记录：FLAGREFUND='1'——全部退款
+                        sql = string.Format("update DS_BILLPAYMENT set FLAGREFUND='1',REFUNDFEE={1} where ID='{0}'", payId, realFee);
                         sqlList.Add(sql);
 
                         sql = string.Format("update DS_ORDER set FLAGORDER='6',REFUNDTRANFEE='{1}' where TRADENO='{0}'", payTradeno, realFee);

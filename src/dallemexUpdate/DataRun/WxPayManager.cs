@@ -295,7 +295,7 @@ namespace DataRun
                 string BANKNO = dataTable.Rows[i]["BANKNO"].ToString();
                 string TRUENAME = dataTable.Rows[i]["TRUENAME"].ToString();
                 string FLAGPAYMENT = dataTable.Rows[i]["FLAGPAYMENT"].ToString();
-                string FEE = (Convert.ToDecimal(dataTable.Rows[i]["FEE"]) * 100).ToString();
+                string FEE = (int)(Convert.ToDecimal(dataTable.Rows[i]["FEE"]) * 100) + "";
                 string TRADENO = dataTable.Rows[i]["TRADENO"].ToString();
 
                 wx_DS_PayBank(TRADENO, BANKNO, TRUENAME,"", "店铺提现", FEE, FLAGPAYMENT);
