@@ -34,6 +34,16 @@ namespace DataRun.Tests
             return path;
         }
 
+        // shot in portrait, as phones write it: coded 320x240 (left half white, right half black) with a display matrix
+        // of -90 degrees, so that shown upright it is 240x320 with white on top
+        private void PortraitVideo(string folder, string name)
+        {
+            string coded = Path.Combine(root, "coded.mp4");
+            Process.Start("ffmpeg", "-v error -f lavfi -i color=white:size=160x240:rate=5:duration=1 -f lavfi -i color=black:size=160x240:rate=5:duration=1 -filter_complex hstack -pix_fmt yuv420p \"" + coded + "\"").WaitForExit();
+            string path = Path.Combine(root, "Upload", "Branch", "AddVideo", folder, name);
+            Process.Start("ffmpeg", "-v error -i \"" + coded + "\" -c copy -metadata:s:v:0 rotate=270 \"" + path + "\"").WaitForExit();
+        }
+
         private string Thumbnail(string folder, string name)
         {
             return Path.Combine(root, "Upload", "Branch", "SuoLueImg", folder, name);
@@ -44,6 +54,7 @@ namespace DataRun.Tests
         {
             Video(DateTime.Now.Year + "/" + month, today + "_a.mp4");
             Video(month, today + "_b.mp4");
+            PortraitVideo(month, today + "_p.mp4");
 
             Run("CatchImage");
 
@@ -53,6 +64,15 @@ namespace DataRun.Tests
                 {
                     Assert.Equal(new Size(300, 300), image.Size);
                 }
+            }
+            using (Image frame = Image.FromFile(Thumbnail(month, today + "_p.jpg").Replace("Upload", "UploadCut")))
+            {
+                Assert.Equal(new Size(240, 320), frame.Size);
+            }
+            using (Bitmap thumbnail = new Bitmap(Thumbnail(month, today + "_p.jpg")))
+            {
+                Func<int, double> row = y => Enumerable.Range(0, 300).Average(x => thumbnail.GetPixel(x, y).GetBrightness());
+                Assert.True(row(10) > 0.9 && row(290) < 0.1, "white on top, black at the bottom");
             }
             Assert.Equal(DateTime.Today.ToString("yyyy-MM-dd 00:00:00"), ini.GetValue("Path", "MaxTimeBranch"));
         }
@@ -92,6 +112,7 @@ namespace DataRun.Tests
             Directory.CreateDirectory(Path.Combine(root, "in", "sub"));
             File.WriteAllText(Path.Combine(root, "in", "a.txt"), "甲");
             File.WriteAllText(Path.Combine(root, "in", "sub", "b.txt"), "乙");
+            File.WriteAllBytes(Path.Combine(root, "out.zip"), new byte[100000]);
 
             Assert.True(ZipFloClass.Zips(Path.Combine(root, "in"), Path.Combine(root, "out.zip")));
 

@@ -42,7 +42,7 @@ namespace DataRun
                      };
 
                      ZipRecursion(targetFile, archive);
-                     FileStream fs = new FileStream(zipFile, FileMode.OpenOrCreate, FileAccess.Write);
+                     FileStream fs = new FileStream(zipFile, FileMode.Create, FileAccess.Write);
                      archive.SaveTo(fs, options);
 
                      archive.Entries.Clear();// 清除压缩的缓

@@ -736,7 +736,7 @@ namespace DataRun
         }
 
         /// <summary>
-        /// ffmpeg读取视频的宽、高和旋转角度，读不到时为0
+        /// ffmpeg读取视频截图的宽、高，读不到时为0；ffmpeg截图时已按旋转信息转正，宽高为转正后的，旋转角度为0
         /// </summary>
         private void GetMovWidthAndHeight(string ffmpeg, string videoPath, out int width, out int height, out int rotate)
         {
@@ -762,10 +762,11 @@ namespace DataRun
             }
             //旋转拍摄的视频：displaymatrix: rotation of -90.00 degrees
             var matrix = System.Text.RegularExpressions.Regex.Match(info, @"rotation of (-?\d+(\.\d+)?) degrees");
-            if (matrix.Success)
+            if (matrix.Success && Math.Abs((int)Math.Round(double.Parse(matrix.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture))) % 180 == 90)
             {
-                int degrees = (int)Math.Round(double.Parse(matrix.Groups[1].Value, System.Globalization.CultureInfo.InvariantCulture));
-                rotate = ((-degrees) % 360 + 360) % 360;
+                int wid = width;
+                width = height;
+                height = wid;
             }
         }
 
