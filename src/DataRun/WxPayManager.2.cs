@@ -46,7 +46,7 @@ namespace DataRun
                     else
                     {
                         string querys = string.Format("no={0}&type={1}", tranNo, tranCompanyType);
-                        if (!string.IsNullOrEmpty(tranCompanyType)) {
+                        if (string.IsNullOrEmpty(tranCompanyType)) {
                             querys = string.Format("no={0}", tranNo);
                         }
 
@@ -336,8 +336,8 @@ namespace DataRun
                                                     new OracleParameter(":ALIPAY_PAY",ALIPAY_PAY),
                                                     new OracleParameter(":REMAINER_PAY",REMAINER_PAY),
 
-                                                    new OracleParameter(":SHOP_APPLY",USER_APPLY),
-                                                    new OracleParameter(":SHOP_APPLY_SUCCESS",USER_APPLY_SUCCESS),
+                                                    new OracleParameter(":SHOP_APPLY",SHOP_APPLY),
+                                                    new OracleParameter(":SHOP_APPLY_SUCCESS",SHOP_APPLY_SUCCESS),
                                                     new OracleParameter(":USER_APPLY_BANK",USER_APPLY_BANK),
                                                     new OracleParameter(":USER_APPLY_BANK_SUCCESS",USER_APPLY_BANK_SUCCESS),
                                                     new OracleParameter(":USER_APPLY_REMAINER",USER_APPLY_REMAINER),

@@ -236,16 +236,16 @@ namespace DataRun
                         ORDER_ID = dt.Rows[i]["ID"].ToString();
                         sql = string.Format("select SHANGPIN_ID,SHANGPIN_NUM from DS_ORDERLIST where ORDER_ID='{0}' ", ORDER_ID);
                         DataTable dt_orderlist = DBHelper.ExecuteSelectCommand(sql);
-                        sql = string.Format("update DS_ORDER set FLAGORDER='5',TIMECANCEL=SYSDATE,FLAGCONFIRM='4' where ID='{0}' and user_id='{1}'", ORDER_ID, USER_ID);
+                        sql = string.Format("update DS_ORDER set FLAGORDER='5',TIMECANCEL=SYSDATE,FLAGCONFIRM='4' where ID='{0}' and user_id='{1}' and FLAGORDER='0'", ORDER_ID, USER_ID);
                         sqllist.Add(sql);
                         //更新详单状态
-                        sql = string.Format("update DS_ORDERLIST set FLAGSTATE='5' where ORDER_ID='{0}' and user_id='{1}'", ORDER_ID, USER_ID);
+                        sql = string.Format("update DS_ORDERLIST set FLAGSTATE='5' where ORDER_ID='{0}' and user_id='{1}' and exists (select 1 from DS_ORDER where ID='{0}' and FLAGORDER='5')", ORDER_ID, USER_ID);
                         sqllist.Add(sql);
                         //修改商品库存
                         for (int j = 0; j < dt_orderlist.Rows.Count; j++)
                         {
                             string num = dt_orderlist.Rows[j]["SHANGPIN_NUM"].ToString();
-                            sql = string.Format("update DS_SHANGPIN set KUCUN=KUCUN+{1},SOLDNUM=SOLDNUM-{1} where ID='{0}'", dt_orderlist.Rows[j]["SHANGPIN_ID"].ToString(), num);
+                            sql = string.Format("update DS_SHANGPIN set KUCUN=KUCUN+{1},SOLDNUM=SOLDNUM-{1} where ID='{0}' and exists (select 1 from DS_ORDER where ID='{2}' and FLAGORDER='5')", dt_orderlist.Rows[j]["SHANGPIN_ID"].ToString(), num, ORDER_ID);
                             sqllist.Add(sql);
                         }
                         int result = DBHelper.ExecuteNonQueryNum(sqllist);

@@ -365,7 +365,7 @@ namespace DataRun
                         string shopId = dtRefund.Rows[i]["SHOP_ID"].ToString();
                         string orderId = dtRefund.Rows[i]["ORDER_ID"].ToString();
 
-                        List<string> insert = new List<string>();
+                        Dictionary<string, OracleParameter[]> insert = new Dictionary<string, OracleParameter[]>();
                         strSql = string.Format(@"select DS_ORDERLIST.SHANGPIN_NAME,DS_ORDER.USER_ID,DS_ORDER.SHOP_ID,DS_ORDER.REFUNDFEEUNDER,FLAGSTATE,DS_ORDERLIST.ORDER_ID,FLAGPAYMENT,TRADENO,ALLPRICE,TRANSPORTPRICE,SHANGPIN_PRICE,SHANGPIN_NUM,DS_ORDER.REFUNDFEE,DS_ORDER.FLAGORDER,DS_ORDER.FLAGCONFIRM,REFUNDTRANFEE,SHANGPIN_PRICE_SUPPLY,DS_ORDERLIST.REFUNDFEE_SUPPLY from DS_ORDER,DS_ORDERLIST where DS_ORDER.ID=DS_ORDERLIST.ORDER_ID and DS_ORDERLIST.ID='{0}' and DS_ORDERLIST.SHOP_ID='{1}'", orderListId, shopId);
                         DataTable dtOrder = DBHelper.ExecuteSelectCommand(strSql);
 
@@ -482,10 +482,10 @@ namespace DataRun
                                         else
                                         {
                                             //插入商户付款记录
-                                            strSql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER,B.EARNING,B.EARNING{13},C.TOTAL_FEE,C.TOTAL_FEE-{0},max(cast(D.ID as decimal))+1,'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{13}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C,DS_WARTER_PAY D where A.ID='{10}' and B.BRANCH_ID='{11}' and C.FLAG_PAYMENT='{12}' group by A.REMAINER,B.EARNING,C.TOTAL_FEE", refundFee, beizhu, userId, shopId, "-" + refundFee, orderId, id, flagPayment, "2", "用户退款", userId, shopId, flagPayment, "-" + supplyRefundFee);
-                                            insert.Add(strSql);
+                                            strSql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER,B.EARNING,B.EARNING{13},C.TOTAL_FEE,C.TOTAL_FEE-{0},max(cast(D.ID as decimal))+1,:PAY_NAME,'{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{13}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C,DS_WARTER_PAY D where A.ID='{10}' and B.BRANCH_ID='{11}' and C.FLAG_PAYMENT='{12}' group by A.REMAINER,B.EARNING,C.TOTAL_FEE", refundFee, beizhu, userId, shopId, "-" + refundFee, orderId, id, flagPayment, "2", "用户退款", userId, shopId, flagPayment, "-" + supplyRefundFee);
+                                            insert.Add(strSql, new OracleParameter[] { new OracleParameter(":PAY_NAME", beizhu) });
                                             strSql = string.Format(@"update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, refundFee);
-                                            insert.Add(strSql);
+                                            insert.Add(strSql, null);
                                         }
 
                                     }
@@ -524,20 +524,20 @@ namespace DataRun
                                 else
                                 {
                                     //插入商户付款记录
-                                    strSql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER,B.EARNING,B.EARNING{13},C.TOTAL_FEE,C.TOTAL_FEE-{0},max(cast(D.ID as decimal))+1,'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{13}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C,DS_WARTER_PAY D where A.ID='{10}' and B.BRANCH_ID='{11}' and C.FLAG_PAYMENT='{12}' group by A.REMAINER,B.EARNING,C.TOTAL_FEE", refundFee, beizhu, userId, shopId, "-" + refundFee, orderId, id, flagPayment, "2", "用户退款", userId, shopId, flagPayment, "-" + supplyRefundFee);
-                                    insert.Add(strSql);
+                                    strSql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,EARNING_BEFORE,EARNING,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER,B.EARNING,B.EARNING{13},C.TOTAL_FEE,C.TOTAL_FEE-{0},max(cast(D.ID as decimal))+1,:PAY_NAME,'{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{13}',SYSDATE from DS_USER A,BRANCH B,DS_PLATFORM_ACCOUNT C,DS_WARTER_PAY D where A.ID='{10}' and B.BRANCH_ID='{11}' and C.FLAG_PAYMENT='{12}' group by A.REMAINER,B.EARNING,C.TOTAL_FEE", refundFee, beizhu, userId, shopId, "-" + refundFee, orderId, id, flagPayment, "2", "用户退款", userId, shopId, flagPayment, "-" + supplyRefundFee);
+                                    insert.Add(strSql, new OracleParameter[] { new OracleParameter(":PAY_NAME", beizhu) });
                                     strSql = string.Format(@"update DS_PLATFORM_ACCOUNT set TOTAL_FEE=TOTAL_FEE-{1},TIME_UPDATE=SYSDATE where FLAG_PAYMENT='{0}' ", flagPayment, refundFee);
-                                    insert.Add(strSql);
+                                    insert.Add(strSql, null);
                                 }
 
                             }
                         }
                         else if (flagPayment.Contains("Remainer"))
                         {
-                            strSql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER+{0},B.EARNING,B.EARNING{13},max(cast(D.ID as decimal))+1,'{1}','{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{13}',SYSDATE from DS_USER A,BRANCH B,DS_WARTER_PAY D  where A.ID='{10}' and B.BRANCH_ID='{11}'  group by A.REMAINER,B.EARNING", refundFee, beizhu, userId, shopId, "-" + refundFee, orderId, id, flagPayment, "2", "用户退款", userId, shopId, leftFee, "-" + supplyRefundFee);
-                            insert.Add(strSql);
+                            strSql = string.Format(@"insert into DS_WARTER_PAY (REMAINER_BEFORE,REMAINER,EARNING_SHOP_BEFORE,EARNING_SHOP,ID,PAY_NAME,USER_ID,SHOP_ID,FEE,ORDER_ID,REFUND_ID,FLAG_PAYMENT,PAY_TYPE,BEIZHU,SUPPLY_FEE,TIME_WRITE) select A.REMAINER,A.REMAINER+{0},B.EARNING,B.EARNING{13},max(cast(D.ID as decimal))+1,:PAY_NAME,'{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{13}',SYSDATE from DS_USER A,BRANCH B,DS_WARTER_PAY D  where A.ID='{10}' and B.BRANCH_ID='{11}'  group by A.REMAINER,B.EARNING", refundFee, beizhu, userId, shopId, "-" + refundFee, orderId, id, flagPayment, "2", "用户退款", userId, shopId, leftFee, "-" + supplyRefundFee);
+                            insert.Add(strSql, new OracleParameter[] { new OracleParameter(":PAY_NAME", beizhu) });
                             strSql = string.Format(@"update DS_USER set REMAINER=REMAINER+{1} where ID='{0}' ", userId, refundFee);
-                            insert.Add(strSql);
+                            insert.Add(strSql, null);
                         }
                         else
                         {
@@ -548,10 +548,10 @@ namespace DataRun
 
 
                         strSql = string.Format(@"update DS_BILLREFUND set REFUNDID='{3}',FLAGCONFIRM='{4}',TIMECHECK=SYSDATE where TRANSACTIONID='{0}' and TRADENO='{1}' and ID='{2}' ", transactionId, tradeno, id, refundNo, "6");
-                        insert.Add(strSql);
+                        insert.Add(strSql, null);
 
                         strSql = string.Format(@"update BRANCH set EARNING=EARNING-'{1}' where BRANCH_ID='{0}'", shopId, supplyRefundFee);
-                        insert.Add(strSql);
+                        insert.Add(strSql, null);
 
 
                         int num = DBHelper.ExecuteNonQueryNum(insert);
@@ -563,7 +563,7 @@ namespace DataRun
 
                             if (num <= 0)
                             {
-                                string insertStr = string.Join(";", insert);
+                                string insertStr = string.Join(";", insert.Keys);
                                 setError("DS", "ORDERLIST_ID_" + orderListId, "wx_orderRefundConfirm", "退款成功，sql运行失败", insertStr);
                                 WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款成功，sql运行失败，请及时处理：" + insertStr);
                             }

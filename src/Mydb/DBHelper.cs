@@ -137,7 +137,7 @@ namespace Mydb
         }
 
         /// <summary>
-        /// 插入退款记录，返回新记录的ID
+        /// 插入退款记录，返回新记录的ID（锁表到提交，其间别的连接插不进记录）
         /// </summary>
         public static void ExecuteNonQueryRefund(string sql, ref string refundId)
         {
@@ -145,6 +145,7 @@ namespace Mydb
             {
                 conn.Open();
                 OracleTransaction tran = conn.BeginTransaction();
+                CreateCommand(conn, "lock table DS_BILLREFUND in exclusive mode", null).ExecuteNonQuery();
                 CreateCommand(conn, sql, null).ExecuteNonQuery();
                 refundId = CreateCommand(conn, "select max(ID) from DS_BILLREFUND", null).ExecuteScalar().ToString();
                 tran.Commit();

@@ -1,5 +1,7 @@
 using System;
 using System.Text.RegularExpressions;
+using System.Threading;
+using Npgsql;
 using Xunit;
 
 namespace DataRun.Tests
@@ -23,6 +25,12 @@ namespace DataRun.Tests
 
             Assert.Equal("3", Scalar("select count(distinct CARD_NO) from DS_CARD_NONE where FEE = 50 and MANAGER_ID_MADE = 7 and cast(CARD_NO as decimal) > 1000 and length(CARD_PASS) = 6"));
             Assert.Equal("2", Scalar("select FLAG from DS_CARD_TMP"));
+
+            // a count that is not a whole positive number leaves the request as it was
+            Exec("insert into DS_CARD_TMP (MANAGER_ID, FEE, CARD_NUM, FLAG) values (8, 50, -3, 1)");
+            Run("CardMake");
+            Assert.Equal("1", Scalar("select FLAG from DS_CARD_TMP where MANAGER_ID = 8"));
+            Assert.Equal("3", Scalar("select count(*) from DS_CARD_NONE"));
         }
 
         [Fact]
@@ -41,14 +49,29 @@ namespace DataRun.Tests
         [Fact]
         public void OrderNOMoneyCancelCancelsUnpaidOrdersAndReturnsStock()
         {
-            Exec(@"insert into DS_ORDER (ID, USER_ID, FLAGORDER, TIMEORDER) values (100, 5, 0, localtimestamp - interval '25 hours'), (101, 5, 0, localtimestamp);
-                   insert into DS_ORDERLIST (ID, ORDER_ID, USER_ID, SHANGPIN_ID, SHANGPIN_NUM) values (200, 100, 5, 9, 2), (201, 101, 5, 9, 1);
+            Exec(@"insert into DS_ORDER (ID, USER_ID, FLAGORDER, TIMEORDER) values (100, 5, 0, localtimestamp - interval '25 hours'), (101, 5, 0, localtimestamp), (102, 5, 0, localtimestamp - interval '25 hours');
+                   insert into DS_ORDERLIST (ID, ORDER_ID, USER_ID, SHANGPIN_ID, SHANGPIN_NUM) values (200, 100, 5, 9, 2), (201, 101, 5, 9, 1), (202, 102, 5, 9, 4);
                    insert into DS_SHANGPIN (ID, KUCUN, SOLDNUM) values (9, 10, 5)");
 
-            Run("orderNOMoneyCancel");
+            // the user pays order 102 while the job is cancelling it
+            using (NpgsqlConnection payment = new NpgsqlConnection(Connection))
+            {
+                payment.Open();
+                NpgsqlTransaction transaction = payment.BeginTransaction();
+                new NpgsqlCommand("select ID from DS_ORDER where ID = 102 for update", payment, transaction).ExecuteNonQuery();
+                Thread job = new Thread(() => Run("orderNOMoneyCancel"));
+                job.Start();
+                for (int i = 0; i < 100 && Scalar("select count(*) from pg_locks where not granted") == "0"; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                new NpgsqlCommand("update DS_ORDER set FLAGORDER = 1 where ID = 102", payment, transaction).ExecuteNonQuery();
+                transaction.Commit();
+                job.Join();
+            }
 
-            Assert.Equal("5|4,0|0", Scalar("select string_agg(FLAGORDER || '|' || FLAGCONFIRM, ',' order by ID) from DS_ORDER"));
-            Assert.Equal("5,0", Scalar("select string_agg(FLAGSTATE::text, ',' order by ID) from DS_ORDERLIST"));
+            Assert.Equal("5|4,0|0,1|0", Scalar("select string_agg(FLAGORDER || '|' || FLAGCONFIRM, ',' order by ID) from DS_ORDER"));
+            Assert.Equal("5,0,0", Scalar("select string_agg(FLAGSTATE::text, ',' order by ID) from DS_ORDERLIST"));
             Assert.Equal("12|3", Scalar("select KUCUN || '|' || SOLDNUM from DS_SHANGPIN"));
         }
 
@@ -118,12 +141,13 @@ namespace DataRun.Tests
         public void Order_UserConfirmConfirmsOldShippedOrders()
         {
             Exec(@"insert into DS_PARAM_DATE_AUTO_CONFIRM values (10, 1);
-                   insert into DS_ORDER (ID, USER_ID, SHOP_ID, FLAGORDER, TIMEFAHUO) values (100, 5, 3, 2, localtimestamp - interval '11 days'), (101, 5, 3, 2, localtimestamp - interval '11 days'), (102, 5, 3, 2, localtimestamp);
-                   insert into DS_ORDERLIST (ID, ORDER_ID, USER_ID, SHANGPIN_ID, GUIGE_RELATION_ID, FLAGSTATE) values (200, 100, 5, 9, '4', 3), (201, 101, 5, 9, '4', 0), (202, 102, 5, 9, '4', 3)");
+                   insert into DS_ORDER (ID, USER_ID, SHOP_ID, FLAGORDER, TIMEFAHUO) values (100, 5, 3, 2, localtimestamp - interval '11 days'), (101, 5, 3, 2, localtimestamp - interval '11 days'), (102, 5, 3, 2, localtimestamp), (103, 5, 3, 2, localtimestamp - interval '11 days');
+                   insert into DS_ORDERLIST (ID, ORDER_ID, USER_ID, SHANGPIN_ID, GUIGE_RELATION_ID, FLAGSTATE) values (200, 100, 5, 9, '4', 3), (201, 101, 5, 9, '4', 0), (202, 102, 5, 9, '4', 3), (203, 103, 5, 9, '4', 3);
+                   insert into DS_ORDER_TRAN (ORDER_ID, TRAN_NO, IS_TRAN_COMPANY, IS_SIGN) values (100, 'SF1', 1, 1), (103, 'SF3', 1, 0)");
 
             Run("Order_UserConfirm");
 
-            Assert.Equal("100:3/1,101:2/0,102:2/0", Scalar("select string_agg(ID || ':' || FLAGORDER || '/' || IS_SYSTEM_CONFIRM, ',' order by ID) from DS_ORDER"));
+            Assert.Equal("100:3/1,101:2/0,102:2/0,103:2/0", Scalar("select string_agg(ID || ':' || FLAGORDER || '/' || IS_SYSTEM_CONFIRM, ',' order by ID) from DS_ORDER"));
             Assert.Equal("100", Scalar("select string_agg(ORDER_ID::text, ',') from DS_EVALUATE where USER_ID = 5 and SHANGPIN_ID = 9 and GUIGE_RELATION_ID = '4'"));
             Assert.Equal("1", Scalar("select count(*) from DS_ORDERLIST where TIMECOMPLETE is not null"));
         }
@@ -207,13 +231,14 @@ namespace DataRun.Tests
         {
             Exec(@"insert into DS_PLATFORM_DAY (RECORD_DAY, USER_REMAINER_AFTER, PLATFORM_WXXCX_AFTER, SHOP_ALL_AFTER) values (current_date - 3, 1000, 500, 200);
                    insert into DS_WARTER_CHARGE values (100, 20, 'DS_wxxcx', current_date - 2 + time '10:00'), (30, 0, 'DS_AlipayApp', current_date - 1 + time '10:00');
-                   insert into DS_WARTER_PAY (FEE, SUPPLY_FEE, FLAG_PAYMENT, PAY_TYPE, TIME_WRITE) values (-40, -25, 'DS_wxxcx', 2, current_date - 2 + time '11:00')");
+                   insert into DS_WARTER_PAY (FEE, SUPPLY_FEE, FLAG_PAYMENT, PAY_TYPE, TIME_WRITE) values (-40, -25, 'DS_wxxcx', 2, current_date - 2 + time '11:00');
+                   insert into DS_BILL_CASH_SHARE (FEE, CASH_FEE, FLAGAPPROVED, TIMECREATE) values (30, 27, 0, current_date - 1 + time '09:00'), (20, 18, 3, current_date - 1 + time '09:00')");
 
             Run("DS_PlatformDay");
 
             Assert.Equal(
-                DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd") + ":120.00/-40.00/1120.00/580.00/160.00," + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + ":0.00/0.00/1150.00/580.00/160.00",
-                Scalar(@"select string_agg(to_char(RECORD_DAY, 'YYYY-MM-DD') || ':' || WXXCX_CHARGE || '/' || WXXCX_PAY || '/' || USER_REMAINER_AFTER || '/' || PLATFORM_WXXCX_AFTER || '/' || SHOP_ALL_AFTER, ',' order by RECORD_DAY)
+                DateTime.Today.AddDays(-2).ToString("yyyy-MM-dd") + ":120.00/-40.00/1120.00/580.00/160.00/0.00/0.00," + DateTime.Today.AddDays(-1).ToString("yyyy-MM-dd") + ":0.00/0.00/1150.00/580.00/130.00/30.00/20.00",
+                Scalar(@"select string_agg(to_char(RECORD_DAY, 'YYYY-MM-DD') || ':' || WXXCX_CHARGE || '/' || WXXCX_PAY || '/' || USER_REMAINER_AFTER || '/' || PLATFORM_WXXCX_AFTER || '/' || SHOP_ALL_AFTER || '/' || SHOP_APPLY || '/' || SHOP_APPLY_SUCCESS, ',' order by RECORD_DAY)
                          from DS_PLATFORM_DAY where RECORD_DAY > current_date - 3"));
         }
 

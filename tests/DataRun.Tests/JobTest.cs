@@ -21,7 +21,7 @@ namespace DataRun.Tests
     public abstract class JobTest
     {
         protected static readonly string Dir = AppDomain.CurrentDomain.BaseDirectory;
-        private const string Connection = "Host=127.0.0.1;Port=1521;Username=datarun;Password=datarun;Database=datarun_test";
+        protected const string Connection = "Host=127.0.0.1;Port=1521;Username=datarun;Password=datarun;Database=datarun_test";
         private static Process webApi;
         protected static readonly List<string> WebApiLog = new List<string>();
 

@@ -1,4 +1,5 @@
 using System.Linq;
+using System.Threading;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -96,7 +97,7 @@ namespace DataRun.Tests
         [Fact]
         public void Wx_orderRefundConfirmSendsRefundsByWeChatAlipayAndBalance()
         {
-            Exec(Orders + Refunds);
+            Exec(Orders + Refunds + "update DS_ORDERLIST set SHANGPIN_NAME = 'Granny''s 苹果' where ID = 200");
             Gateway("wxpay.json", WxOrders);
             Gateway("alipay.json", AlipayOrders());
 
@@ -106,7 +107,7 @@ namespace DataRun.Tests
             Assert.NotNull(wxRefundId);
             Assert.Equal("40.00", (string)Gateway("alipay.json").SelectToken("accounts.DS_AlipayApp.orders[0].refunds[0].refund_amount"));
             Assert.Equal("2:" + wxRefundId + ",3:AL102,4:", Scalar("select string_agg(ID || ':' || coalesce(REFUNDID, ''), ',' order by ID) from DS_BILLREFUND where FLAGCONFIRM = 6"));
-            Assert.Equal("-50.00,-40.00,-30.00", Scalar("select string_agg(FEE::text, ',' order by FEE) from DS_WARTER_PAY where ID > 1"));
+            Assert.Equal("-50.00:退款Granny's 苹果,-40.00:退款梨,-30.00:退款桃", Scalar("select string_agg(FEE || ':' || PAY_NAME, ',' order by FEE) from DS_WARTER_PAY where ID > 1"));
             Assert.Equal("DS_AlipayApp:960.00,DS_wxxcx:950.00", Scalar("select string_agg(FLAG_PAYMENT || ':' || TOTAL_FEE, ',' order by FLAG_PAYMENT) from DS_PLATFORM_ACCOUNT"));
             Assert.Equal("30.00", Scalar("select REMAINER from DS_USER"));
             Assert.Equal("32.00", Scalar("select EARNING from BRANCH"));
@@ -154,12 +155,31 @@ namespace DataRun.Tests
                             insert into DS_ORDER (ID, TRADENO, FLAGORDER) values (101, 'T100', 1); insert into DS_ORDERLIST (ID, ORDER_ID) values (201, 101)");
             Gateway("wxpay.json", WxOrders);
 
-            Run("wx_orderRefundConfirmALL");
+            // another refund row is written while the job writes its own, which takes a second
+            Exec(@"create or replace function SLOW() returns trigger language plpgsql as $$ begin perform pg_sleep(1); return new; end $$;
+                   create or replace trigger SLOW after insert on DS_BILLREFUND for each row when (new.TRANSACTIONID = 'WX100') execute function SLOW()");
+            try
+            {
+                Thread job = new Thread(() => Run("wx_orderRefundConfirmALL"));
+                job.Start();
+                for (int i = 0; i < 100 && Scalar("select count(*) from pg_stat_activity where wait_event = 'PgSleep'") == "0"; i++)
+                {
+                    Thread.Sleep(100);
+                }
+                Thread other = new Thread(() => Exec("insert into DS_BILLREFUND (ID, TRANSACTIONID) values (900, 'OTHER')"));
+                other.Start();
+                job.Join();
+                other.Join();
+            }
+            finally
+            {
+                Exec("drop trigger SLOW on DS_BILLREFUND; drop function SLOW()");
+            }
             Run("wx_orderRefundConfirmALL");
 
             JToken refund = Gateway("wxpay.json").SelectToken("accounts.DS_wxxcx.orders[0].refunds").Single();
             Assert.Equal("2|5000", (string)refund["out_refund_no"] + "|" + (string)refund["refund_fee"]);
-            Assert.Equal("1|" + (string)refund["refund_id"] + "|50.00", Scalar("select string_agg(FLAGCONFIRM || '|' || coalesce(REFUNDID, '') || '|' || REFUNDFEE, ',') from DS_BILLREFUND where ID > 1"));
+            Assert.Equal("1|" + (string)refund["refund_id"] + "|50.00", Scalar("select string_agg(FLAGCONFIRM || '|' || coalesce(REFUNDID, '') || '|' || REFUNDFEE, ',') from DS_BILLREFUND where TRANSACTIONID = 'WX100'"));
             Assert.Equal("1|50.00", Scalar("select FLAGREFUND || '|' || REFUNDFEE from DS_BILLPAYMENT where ID = 300"));
             Assert.Equal("6|50.00,6|50.00", Scalar("select string_agg(FLAGORDER || '|' || REFUNDTRANFEE, ',') from DS_ORDER where TRADENO = 'T100'"));
             Assert.Equal("6,6", Scalar("select string_agg(FLAGSTATE::text, ',') from DS_ORDERLIST where ORDER_ID in (100, 101)"));

@@ -112,13 +112,15 @@ namespace DataRun.Tests
             Directory.CreateDirectory(Path.Combine(root, "in", "sub"));
             File.WriteAllText(Path.Combine(root, "in", "a.txt"), "甲");
             File.WriteAllText(Path.Combine(root, "in", "sub", "b.txt"), "乙");
+            File.WriteAllText(Path.Combine(root, "in", "sub", "a.txt"), "丙");
             File.WriteAllBytes(Path.Combine(root, "out.zip"), new byte[100000]);
 
             Assert.True(ZipFloClass.Zips(Path.Combine(root, "in"), Path.Combine(root, "out.zip")));
+            File.AppendAllText(Path.Combine(root, "in", "sub", "b.txt"), "丁");
 
             using (ZipArchive zip = ZipArchive.Open(Path.Combine(root, "out.zip")))
             {
-                Assert.Equal(new[] { "a.txt:甲", "b.txt:乙" }, zip.Entries.Select(e => e.Key + ":" + new StreamReader(e.OpenEntryStream()).ReadToEnd()).OrderBy(s => s));
+                Assert.Equal(new[] { "a.txt:甲", "sub/a.txt:丙", "sub/b.txt:乙" }, zip.Entries.Select(e => e.Key + ":" + new StreamReader(e.OpenEntryStream()).ReadToEnd()).OrderBy(s => s));
             }
         }
     }

@@ -90,6 +90,11 @@ namespace DataRun.Tests
             Assert.Equal("1", Scalar("select IS_SIGN from DS_ORDER_TRAN where ORDER_ID = 101 and TIME_WRITE is null"));
             Assert.Equal("-1,-1", Scalar("select string_agg(IS_SIGN::text, ',') from DS_ORDER_TRAN where ORDER_ID = 102"));
             Assert.Contains("暂无物流信息", Scalar("select LIST from DS_ORDER_TRAN where ORDER_ID = 102 and IS_TRAN_COMPANY = 2"));
+            for (int i = 0; i < 50 && !WebApiLines().Any(l => l.StartsWith("GET /kdi?no=SF1000002")); i++)
+            {
+                Thread.Sleep(100);
+            }
+            Assert.Contains(WebApiLines(), l => l.StartsWith("GET /kdi?no=SF1000002&type=SFEXPRESS "));
         }
 
         [Fact]

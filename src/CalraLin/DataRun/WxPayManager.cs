@@ -372,11 +372,11 @@ namespace DataRun
             Regex regex;
             if (isZero)
             {
-                regex = new Regex("(0|[1-9]\\d*)");
+                regex = new Regex("^(0|[1-9]\\d*)$");
             }
             else
             {
-                regex = new Regex("[1-9]\\d*");
+                regex = new Regex("^[1-9]\\d*$");
             }
             return regex.IsMatch(input);
         }

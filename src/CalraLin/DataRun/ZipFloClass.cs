@@ -62,7 +62,8 @@ namespace DataRun
          /// </summary>
          /// <param name="fullName">目录地址</param>
          /// <param name="archive">压缩包地址</param>
-         public static void ZipRecursion(string fullName, ZipArchive archive)//文件夹地址，最后生成的压缩包路径
+         /// <param name="entryPath">包内的上级目录</param>
+         public static void ZipRecursion(string fullName, ZipArchive archive, string entryPath = "")//文件夹地址，最后生成的压缩包路径
          {
              DirectoryInfo dinfo = new DirectoryInfo(fullName);//  实例化文件夹        
              DirectoryInfo[] dfs = dinfo.GetDirectories();
@@ -70,7 +71,7 @@ namespace DataRun
              {
                  if (Directory.Exists(dr.FullName))
                  {
-                     ZipRecursion(dr.FullName, archive);
+                     ZipRecursion(dr.FullName, archive, entryPath + dr.Name + "/");
                  }
              }
 
@@ -79,7 +80,7 @@ namespace DataRun
 
              foreach (FileInfo fi in cfs)
              {
-                 archive.AddEntry(fi.Name, fi.OpenRead()); //通过addentry实现往压缩文件中添加文件
+                 archive.AddEntry(entryPath + fi.Name, fi.OpenRead(), true); //通过addentry实现往压缩文件中添加文件，压缩包释放时关闭文件
              }
          }
 

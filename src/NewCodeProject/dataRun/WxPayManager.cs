@@ -355,7 +355,7 @@ namespace DataRun
                 string shoppingId = string.Empty;
                 string shopId = string.Empty;
                 string methodId = string.Empty;
-                sqlStr = string.Format("select ORDER_ID,IS_SIGN,DELIVERY_STATUS,IS_TRAN_COMPANY from DS_ORDER_TRAN where ORDER_ID in (0) and IS_TRAN_COMPANY=1", orderIDs);
+                sqlStr = string.Format("select ORDER_ID,IS_SIGN,DELIVERY_STATUS,IS_TRAN_COMPANY from DS_ORDER_TRAN where ORDER_ID in ({0}) and IS_TRAN_COMPANY=1", orderIDs);
                 DataTable DataTranOrder = DBHelper.ExecuteSelectCommand(sqlStr);
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
@@ -367,13 +367,18 @@ namespace DataRun
                         orderId = dt.Rows[i]["ID"].ToString();
                         shopId = dt.Rows[i]["SHOP_ID"].ToString();
                         DataRow[] drTran = DataTranOrder.Select(string.Format("ORDER_ID='{0}'", orderId));
+                        bool isSign = true;
                         foreach (DataRow relA in drTran)
                         {
                             string IS_SIGN = relA["IS_SIGN"].ToString();
                             if (IS_SIGN != "1")
                             {
-                                continue;
+                                isSign = false;
                             }
+                        }
+                        if (!isSign) //未签收
+                        {
+                            continue;
                         }
                         DataRow[] dr = dtOrder.Select(string.Format("ORDER_ID='{0}'", orderId));
                         if (dr.Length <= 0)
