@@ -48,6 +48,7 @@ namespace DataRun.Tests
                 Assert.Equal(16, salt.Length);
                 Assert.Equal(stored, SecurityManager.MD5EncryptSalt(user[1], salt));
                 Assert.NotEqual(stored, SecurityManager.MD5EncryptSalt("other", salt));
+                Assert.NotEqual(salt + ":" + BitConverter.ToString(System.Security.Cryptography.MD5.Create().ComputeHash(Encoding.UTF8.GetBytes(user[1] + salt))).Replace("-", "").ToLowerInvariant(), stored);
             }
         }
     }

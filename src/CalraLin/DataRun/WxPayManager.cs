@@ -79,7 +79,7 @@ namespace DataRun
 
 
         /// <summary>
-        /// 为MD5增加salt
+        /// 为密码增加salt（PBKDF2）
         /// </summary>
         public void MD5Salt()
         {

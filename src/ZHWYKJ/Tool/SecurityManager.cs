@@ -60,13 +60,13 @@ namespace ZHWYKJ.Tool
         }
 
         /// <summary>
-        /// 加盐MD5：返回"盐:MD5(密码+盐)"，盐在第一个":"前，验证时取出盐再算一次
+        /// 加盐密码散列：返回"盐:PBKDF2-SHA256(密码,盐)"（16字节，32位十六进制），盐在第一个":"前，验证时取出盐再算一次
         /// </summary>
         public static string MD5EncryptSalt(string password, string salt)
         {
-            using (MD5 md5 = MD5.Create())
+            using (Rfc2898DeriveBytes pbkdf2 = new Rfc2898DeriveBytes(password, Encoding.UTF8.GetBytes(salt), 100000, HashAlgorithmName.SHA256))
             {
-                byte[] hash = md5.ComputeHash(Encoding.UTF8.GetBytes(password + salt));
+                byte[] hash = pbkdf2.GetBytes(16);
                 return salt + ":" + BitConverter.ToString(hash).Replace("-", "").ToLowerInvariant();
             }
         }
