@@ -18,14 +18,6 @@ namespace DataRun
         const string method = "GET";
         const string appcode = "YOUR_APPCODE";
 
-        private static Func<DataRow, object> RowMapperOne;
-        private static Func<DataRow, object> RowMapperTwo;
-        private static Func<DataRow, object> RowMapperThree;
-        private static Func<DataRow, object> RowMapperFour;
-        private static Func<DataRow, object> RowMapperFive;
-        private static Func<DataRow, object> RowMapperSix;
-        private static Func<DataRow, object> RowMapperSeven;
-
         #region 制卡
         public void CardMake()
         {
