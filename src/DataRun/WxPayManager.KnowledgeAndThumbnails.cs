@@ -32,16 +32,16 @@ namespace DataRun
                 {
                     string strUserID = dt_formal.Rows[i]["USER_ID"].ToString();
                     //订单id
-                    string strTrasactionID = dt_formal.Rows[i]["ID"].ToString();//不是微信交易号，是收银台表ID
+                    string strPaymentID = dt_formal.Rows[i]["ID"].ToString();//不是微信交易号，是收银台表ID
                     //订单号
                     string strOrder = dt_formal.Rows[i]["TRADENO"].ToString();
                     //订单金额
                     dePayFee = Convert.ToDecimal(dt_formal.Rows[i]["FEE"]);
-                    string tissue = dt_formal.Rows[i]["COINNUM"].ToString();//金币数
+                    string coinNum = dt_formal.Rows[i]["COINNUM"].ToString();//金币数
                     string coinkind = dt_formal.Rows[i]["COINKINDID"].ToString();//金币类型
                     flagPayment = dt_formal.Rows[i]["FLAGPAYMENT"].ToString();
 
-                    WxPayAPI.WxPayConfig wx_xml = new WxPayAPI.WxPayConfig(dt_formal.Rows[i]["FLAGPAYMENT"].ToString());
+                    WxPayAPI.WxPayConfig wxPayConfig = new WxPayAPI.WxPayConfig(dt_formal.Rows[i]["FLAGPAYMENT"].ToString());
 
                     resultDT = WxPayAPI.OrderQuery.Run("", strOrder);
                     if (resultDT.Rows.Count > 0)
@@ -60,16 +60,16 @@ namespace DataRun
                                     if (dePayFee == payFee)
                                     {
                                         //修改收银表支付状态
-                                        sqlStr = string.Format("update EL_BILLPAYMENT set TRANSACTIONID='{2}',TOTALFEE='{3}',FLAGCONFIRM='1',TRADE_STATE='{4}',TIMERECEIVE=SYSDATE where TRADENO='{0}' and ID='{1}'", strOrder, strTrasactionID, transaction_id, dePayFee, trade_state);
+                                        sqlStr = string.Format("update EL_BILLPAYMENT set TRANSACTIONID='{2}',TOTALFEE='{3}',FLAGCONFIRM='1',TRADE_STATE='{4}',TIMERECEIVE=SYSDATE where TRADENO='{0}' and ID='{1}'", strOrder, strPaymentID, transaction_id, dePayFee, trade_state);
                                         listSql.Add(sqlStr);
                                         //金币
-                                        sqlStr = string.Format("update T_USER set USERCOINNUM=USERCOINNUM+{1} where USER_ID='{0}'", strUserID, tissue);
+                                        sqlStr = string.Format("update T_USER set USERCOINNUM=USERCOINNUM+{1} where USER_ID='{0}'", strUserID, coinNum);
                                         listSql.Add(sqlStr);
                                         //增加金币明细
-                                        sqlStr = string.Format("insert into EL_COINFLOW (USERID,COINKINDID,COINNUM,BEIZHU,DEALTIME) values ('{0}','{1}','{2}','{3}',SYSDATE)", strUserID, coinkind, tissue, "用户充值");
+                                        sqlStr = string.Format("insert into EL_COINFLOW (USERID,COINKINDID,COINNUM,BEIZHU,DEALTIME) values ('{0}','{1}','{2}','{3}',SYSDATE)", strUserID, coinkind, coinNum, "用户充值");
                                         listSql.Add(sqlStr);
                                         //增加账单流水
-                                        sqlStr = string.Format("insert into DS_BILLWATER (ID,FEE,USER_ID,SHOP_ID,TRANSACTIONID,FLAGTYPE,TRADENO,FLAGPAYMENT,BILLPAYMENT_ID,ORDERID,FLAGPLATFORM,BEIZHU,TIMECREATE) select max(cast(ID as decimal))+1,{0},{1},'{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_BILLWATER", dePayFee, strUserID, "", transaction_id, "4", strOrder, flagPayment, strTrasactionID, strOrder, "2", "用户充值");
+                                        sqlStr = string.Format("insert into DS_BILLWATER (ID,FEE,USER_ID,SHOP_ID,TRANSACTIONID,FLAGTYPE,TRADENO,FLAGPAYMENT,BILLPAYMENT_ID,ORDERID,FLAGPLATFORM,BEIZHU,TIMECREATE) select max(cast(ID as decimal))+1,{0},{1},'{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_BILLWATER", dePayFee, strUserID, "", transaction_id, "4", strOrder, flagPayment, strPaymentID, strOrder, "2", "用户充值");
                                         listSql.Add(sqlStr);
 
                                         int flag = DBHelper.ExecuteNonQueryNum(listSql);
@@ -85,21 +85,21 @@ namespace DataRun
                                     else
                                     {
                                         //修改收银表支付状态
-                                        sqlStr = string.Format("update EL_BILLPAYMENT set TRANSACTIONID='{2}',TOTALFEE='{3}',FLAGCONFIRM='2',TRADE_STATE='{4}',TIMERECEIVE=SYSDATE where TRADENO='{0}' and ID='{1}'", strOrder, strTrasactionID, transaction_id, payFee, trade_state);
+                                        sqlStr = string.Format("update EL_BILLPAYMENT set TRANSACTIONID='{2}',TOTALFEE='{3}',FLAGCONFIRM='2',TRADE_STATE='{4}',TIMERECEIVE=SYSDATE where TRADENO='{0}' and ID='{1}'", strOrder, strPaymentID, transaction_id, payFee, trade_state);
                                         listSql.Add(sqlStr);
 
                                         //如果金额与支付通道查询不一致，按服务器支付金额充值
-                                        decimal decoinnum = Convert.ToDecimal(payFee) * uiMultiple;
-                                        tissue = decoinnum.ToString();
+                                        decimal decoinnum = payFee * uiMultiple;
+                                        coinNum = decoinnum.ToString();
 
                                         //金币
-                                        sqlStr = string.Format("update T_USER set USERCOINNUM=USERCOINNUM+{1} where USER_ID='{0}'", strUserID, tissue);
+                                        sqlStr = string.Format("update T_USER set USERCOINNUM=USERCOINNUM+{1} where USER_ID='{0}'", strUserID, coinNum);
                                         listSql.Add(sqlStr);
                                         //增加金币明细
-                                        sqlStr = string.Format("insert into EL_COINFLOW (USERID,COINKINDID,COINNUM,BEIZHU,DEALTIME) values ('{0}','{1}','{2}','{3}',SYSDATE)", strUserID, coinkind, tissue, "用户充值,金币数量是实际支付金额的10倍");
+                                        sqlStr = string.Format("insert into EL_COINFLOW (USERID,COINKINDID,COINNUM,BEIZHU,DEALTIME) values ('{0}','{1}','{2}','{3}',SYSDATE)", strUserID, coinkind, coinNum, "用户充值,金币数量是实际支付金额的10倍");
                                         listSql.Add(sqlStr);
                                         //增加账单流水
-                                        sqlStr = string.Format("insert into DS_BILLWATER (ID,FEE,USER_ID,SHOP_ID,TRANSACTIONID,FLAGTYPE,TRADENO,FLAGPAYMENT,BILLPAYMENT_ID,ORDERID,FLAGPLATFORM,BEIZHU,TIMECREATE) select max(cast(ID as decimal))+1,{0},{1},'{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_BILLWATER", payFee, strUserID, "", transaction_id, "4", strOrder, flagPayment, strTrasactionID, strOrder, "2", "用户充值");
+                                        sqlStr = string.Format("insert into DS_BILLWATER (ID,FEE,USER_ID,SHOP_ID,TRANSACTIONID,FLAGTYPE,TRADENO,FLAGPAYMENT,BILLPAYMENT_ID,ORDERID,FLAGPLATFORM,BEIZHU,TIMECREATE) select max(cast(ID as decimal))+1,{0},{1},'{2}','{3}','{4}','{5}','{6}','{7}','{8}','{9}','{10}',SYSDATE from DS_BILLWATER", payFee, strUserID, "", transaction_id, "4", strOrder, flagPayment, strPaymentID, strOrder, "2", "用户充值");
                                         listSql.Add(sqlStr);
 
                                         int flag = DBHelper.ExecuteNonQueryNum(listSql);

@@ -25,16 +25,16 @@ namespace DataRun
             {
                 string strSql = "select MANAGER_ID,FEE,CARD_NUM from DS_CARD_TMP where FLAG='1'";
                 DataTable dtOrder = DBHelper.ExecuteSelectCommand(strSql);
-                DataTable dtWriteLog = new DataTable();
+                DataTable dtCard = new DataTable();
                 string[] cols = new string[] { "CARD_NO", "CARD_PASS", "FEE", "IS_CARD",  "TIME_WRITE_MADE", "MANAGER_ID_MADE" };
                 for (int i = 0; i < cols.Length; i++)
                 {
-                    dtWriteLog.Columns.Add(cols[i], typeof(string));
+                    dtCard.Columns.Add(cols[i], typeof(string));
                 }
-                dtWriteLog.Columns["TIME_WRITE_MADE"].DataType = typeof(DateTime);
+                dtCard.Columns["TIME_WRITE_MADE"].DataType = typeof(DateTime);
                 for (int i = 0; i < dtOrder.Rows.Count; i++)
                 {
-                    dtWriteLog.Clear();
+                    dtCard.Clear();
                     string cardNum = dtOrder.Rows[i]["CARD_NUM"].ToString();
                     string fee = dtOrder.Rows[i]["FEE"].ToString();
                     string managerId = dtOrder.Rows[i]["MANAGER_ID"].ToString();
@@ -66,14 +66,14 @@ namespace DataRun
 
                         
 
-                         dtWriteLog.Rows.Add(new string[] {noteInt + "",
+                         dtCard.Rows.Add(new string[] {noteInt + "",
                     passInt, fee,
                     "1", dtNow,
                     managerId});
 
                     }
 
-                    if (!BulkToDB(dtWriteLog, "DS_CARD_NONE", cols, cols))
+                    if (!BulkToDB(dtCard, "DS_CARD_NONE", cols, cols))
                     {
                         WriteLog.AddErrorLog("CardMake", "入库失败");
                         return;
@@ -122,7 +122,7 @@ namespace DataRun
                         string flagPayment = dtPayment.Rows[i]["FLAGPAYMENT"].ToString();
                         string payType = dtPayment.Rows[i]["PAYTYPE"].ToString();
                         string id = dtPayment.Rows[i]["ID"].ToString();
-                        WxPayAPI.WxPayConfig kk = new WxPayAPI.WxPayConfig(flagPayment);
+                        WxPayAPI.WxPayConfig wxPayConfig = new WxPayAPI.WxPayConfig(flagPayment);
                         DataTable dt = WxPayAPI.OrderQuery.Run(transactionId, "");
                         if (dt.Rows.Count > 0)
                         {
@@ -135,7 +135,7 @@ namespace DataRun
                                     string dtNow = DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss");
                                     string outTradeNo = dt.Rows[0]["out_trade_no"].ToString();
                                     string totalFee = dt.Rows[0]["total_fee"].ToString();
-                                    WxPayAPI.Log.Error("wx_totalFee", totalFee.ToString());
+                                    WxPayAPI.Log.Error("wx_totalFee", totalFee);
                                     if (payType == "PAY")
                                     {
                                         strSql = string.Format("select sum(ALLPRICE) from DS_ORDER where TRADENO='{0}'", tradeno);
@@ -246,9 +246,9 @@ namespace DataRun
                         string flagPayment = dtPayment.Rows[i]["FLAGPAYMENT"].ToString();
                         string payType = dtPayment.Rows[i]["PAYTYPE"].ToString();
                         string id = dtPayment.Rows[i]["ID"].ToString();//商户交易号
-                        AlipayAPI.AlipayConfig kk = new AlipayAPI.AlipayConfig(flagPayment);
-                        string r = AlipayAPI.AlipayApi.OrderQuery(transactionId, "");
-                        JObject json = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(r);
+                        AlipayAPI.AlipayConfig alipayConfig = new AlipayAPI.AlipayConfig(flagPayment);
+                        string returnResult = AlipayAPI.AlipayApi.OrderQuery(transactionId, "");
+                        JObject json = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(returnResult);
                         JObject query_response = (JObject)json["alipay_trade_query_response"];
                         string code = (query_response["code"]).ToString();
                         if (code == "10000")
@@ -443,7 +443,7 @@ namespace DataRun
                             string intStrTotalFee = intTotalFee.ToString();
                             int intRefundFee = (int)(Convert.ToDecimal(refundFee) * 100);
                             string intStrRefundFee = intRefundFee.ToString();
-                            WxPayAPI.WxPayConfig kk = new WxPayAPI.WxPayConfig(flagPayment);
+                            WxPayAPI.WxPayConfig wxPayConfig = new WxPayAPI.WxPayConfig(flagPayment);
                             DataTable dt_order = WxPayAPI.Refund.Run(transactionId, "", id, intStrTotalFee, intStrRefundFee);
                             if (dt_order.Rows.Count > 0)
                             {
@@ -491,7 +491,7 @@ namespace DataRun
                         }
                         else if (flagPayment.Contains("Alipay"))
                         {
-                            AlipayAPI.AlipayConfig kk = new AlipayAPI.AlipayConfig(flagPayment);
+                            AlipayAPI.AlipayConfig alipayConfig = new AlipayAPI.AlipayConfig(flagPayment);
                             string refundRespon = AlipayAPI.AlipayApi.OrderRefund(transactionId, "", id, refundFee);
                             JObject json = (JObject)Newtonsoft.Json.JsonConvert.DeserializeObject(refundRespon);
                             JObject refund_response = (JObject)json["alipay_trade_refund_response"];

@@ -249,10 +249,10 @@ namespace DataRun
                                     decimal shangPinNum = Convert.ToDecimal(drG[0]["SHANGPIN_NUM"]);
 
                                     sqlStr = @"select SHARE_MONEY_SALE,SHARE_MONEY_EARNING,ID,IS_SHARE,SHARE_MONEY_LEVEL_HOST,IS_LEVEL,SHARE_MONEY_LEVEL from DS_USER where ID =:ID";
-                                    Oracle.DataAccess.Client.OracleParameter[] my = new Oracle.DataAccess.Client.OracleParameter[]{
+                                    Oracle.DataAccess.Client.OracleParameter[] parameter = new Oracle.DataAccess.Client.OracleParameter[]{
                                         new Oracle.DataAccess.Client.OracleParameter(":ID",GROUP_USER_ID)
                                     };
-                                    DataTable dtshareUser = DBHelper.ExecuteSelectCommand(sqlStr, my);
+                                    DataTable dtshareUser = DBHelper.ExecuteSelectCommand(sqlStr, parameter);
                                     string levelHost = dtshareUser.Rows[0]["SHARE_MONEY_LEVEL_HOST"].ToString();//当前等级
                                     decimal allM = Convert.ToDecimal(dtshareUser.Rows[0]["SHARE_MONEY_SALE"]);
                                     decimal earningM = Convert.ToDecimal(dtshareUser.Rows[0]["SHARE_MONEY_EARNING"]);
@@ -368,9 +368,9 @@ namespace DataRun
                         shopId = dt.Rows[i]["SHOP_ID"].ToString();
                         DataRow[] drTran = DataTranOrder.Select(string.Format("ORDER_ID='{0}'", orderId));
                         bool isSign = true;
-                        foreach (DataRow relA in drTran)
+                        foreach (DataRow tran in drTran)
                         {
-                            string IS_SIGN = relA["IS_SIGN"].ToString();
+                            string IS_SIGN = tran["IS_SIGN"].ToString();
                             if (IS_SIGN != "1")
                             {
                                 isSign = false;

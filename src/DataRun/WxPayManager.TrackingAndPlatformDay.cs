@@ -100,9 +100,9 @@ namespace DataRun
 
                         if (status == "205" && tranNo != "123456" && tranNo != "1234567" && tranNo != "12345678" && tranNo != "123456789" && tranNo.Length >= 8)
                         {
-                            DataRow[] drrear = dt.Select(string.Format("ORDER_ID='{0}' and TRAN_NO='{1}'", orderId, tranNo), " TIME_UPDATE desc");
-                            DateTime dready = Convert.ToDateTime(drrear[0]["TIME_UPDATE"]);
-                            if (dready.AddDays(2) > DateTime.Now)
+                            DataRow[] drTran = dt.Select(string.Format("ORDER_ID='{0}' and TRAN_NO='{1}'", orderId, tranNo), " TIME_UPDATE desc");
+                            DateTime timeUpdate = Convert.ToDateTime(drTran[0]["TIME_UPDATE"]);
+                            if (timeUpdate.AddDays(2) > DateTime.Now)
                             {
                                 continue;
                             }

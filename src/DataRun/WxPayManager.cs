@@ -40,7 +40,7 @@ namespace DataRun
             string sql0 = "select USER_ID from T_USER";
             DataTable dt1 = DBHelper.ExecuteSelectCommand(sql0);
 
-            string noData = string.Empty;
+            string userId = string.Empty;
             string PrivateKey = string.Empty;
             string PublicKey = string.Empty;
             for (int i = 0; i < dt1.Rows.Count; i++)
@@ -53,25 +53,25 @@ namespace DataRun
                     //将公钥转换成Java的格式
                     PublicKey = SecurityManager.RSAPublicKeyDotNet2Java(rsaKey.PublicKey);
 
-                    noData = dt1.Rows[i]["USER_ID"].ToString();
+                    userId = dt1.Rows[i]["USER_ID"].ToString();
                     sql0 = "update T_USER set PRIVATEKEY=:PRIVATEKEY, PUBLICKEY=:PUBLICKEY where USER_ID=:USERID";
                     OracleParameter[] keyParams = new OracleParameter[]
                     {
                         new OracleParameter(":PRIVATEKEY", PrivateKey),
                         new OracleParameter(":PUBLICKEY", PublicKey),
-                        new OracleParameter(":USERID", noData)
+                        new OracleParameter(":USERID", userId)
                     };
 
                     bool blag = DBHelper.ExecuteNonQuery(sql0, keyParams);
                     if (!blag)
                     {
-                        setError("DS", "ID" + noData, "RSAKey", "sql出错", "sql:" + sql0);
-                        WriteLog.AddErrorLog("WxPayManager-RSAKey", noData + ":sql出错：sql:" + sql0);
+                        setError("DS", "ID" + userId, "RSAKey", "sql出错", "sql:" + sql0);
+                        WriteLog.AddErrorLog("WxPayManager-RSAKey", userId + ":sql出错：sql:" + sql0);
                     }
                 } 
                 catch (Exception ex) 
                 {
-                    setError("DS", "ID_" + noData, "RSAKey", "sql出错", "sql:" + sql0);
+                    setError("DS", "ID_" + userId, "RSAKey", "sql出错", "sql:" + sql0);
                     WriteLog.AddErrorLog("WxPayManager-RSAKey", ex);
                 }
             }
@@ -86,7 +86,7 @@ namespace DataRun
             string sql0 = "select USER_ID,PASSWORD from T_USER";
             DataTable dt1 = DBHelper.ExecuteSelectCommand(sql0);
 
-            string noData = string.Empty;
+            string userId = string.Empty;
             string strPassword = string.Empty;
             for (int i = 0; i < dt1.Rows.Count; i++)
             {
@@ -94,27 +94,27 @@ namespace DataRun
                 {
                     strPassword = dt1.Rows[i]["PASSWORD"].ToString();
                     // 增加密匙
-                    string _solt = SecurityManager.GenerateString(16); // 16位密匙
-                    strPassword = SecurityManager.MD5EncryptSalt(strPassword, _solt);
+                    string salt = SecurityManager.GenerateString(16); // 16位密匙
+                    strPassword = SecurityManager.MD5EncryptSalt(strPassword, salt);
                     
-                    noData = dt1.Rows[i]["USER_ID"].ToString();
+                    userId = dt1.Rows[i]["USER_ID"].ToString();
                     sql0 = "update T_USER set PASSWORD=:PWD where USER_ID=:USERID";
                     OracleParameter[] pwdParams = new OracleParameter[]
                     {
                         new OracleParameter(":PWD", strPassword),
-                        new OracleParameter(":USERID", noData)
+                        new OracleParameter(":USERID", userId)
                     };
 
                     bool blag = DBHelper.ExecuteNonQuery(sql0, pwdParams);
                     if (!blag)
                     {
-                        setError("DS", "ID" + noData, "DESSalt", "sql出错", "sql:" + sql0);
-                        WriteLog.AddErrorLog("WxPayManager-RSAKey", noData + ":sql出错：sql:" + sql0);
+                        setError("DS", "ID" + userId, "DESSalt", "sql出错", "sql:" + sql0);
+                        WriteLog.AddErrorLog("WxPayManager-RSAKey", userId + ":sql出错：sql:" + sql0);
                     }
                 }
                 catch (Exception ex)
                 {
-                    setError("DS", "ID_" + noData, "RSAKey", "sql出错", "sql:" + sql0);
+                    setError("DS", "ID_" + userId, "RSAKey", "sql出错", "sql:" + sql0);
                     WriteLog.AddErrorLog("WxPayManager-RSAKey", ex);
                 }
             }
@@ -129,27 +129,27 @@ namespace DataRun
                 {
                     strPassword = dt1.Rows[i]["PASSWORD"].ToString();
                     // 增加密匙
-                    string _solt = SecurityManager.GenerateString(16); // 16位密匙
-                    strPassword = SecurityManager.MD5EncryptSalt(strPassword, _solt);
+                    string salt = SecurityManager.GenerateString(16); // 16位密匙
+                    strPassword = SecurityManager.MD5EncryptSalt(strPassword, salt);
 
-                    noData = dt1.Rows[i]["ID"].ToString();
+                    userId = dt1.Rows[i]["ID"].ToString();
                     sql0 = "update DS_USER set PASSWORD=:PWD where ID=:ID";
                     OracleParameter[] pwdParams = new OracleParameter[]
                     {
                         new OracleParameter(":PWD", strPassword),
-                        new OracleParameter(":ID", noData)
+                        new OracleParameter(":ID", userId)
                     };
 
                     bool blag = DBHelper.ExecuteNonQuery(sql0, pwdParams);
                     if (!blag)
                     {
-                        setError("DS", "ID" + noData, "DESSalt", "sql出错", "sql:" + sql0);
-                        WriteLog.AddErrorLog("WxPayManager-RSAKey", noData + ":sql出错：sql:" + sql0);
+                        setError("DS", "ID" + userId, "DESSalt", "sql出错", "sql:" + sql0);
+                        WriteLog.AddErrorLog("WxPayManager-RSAKey", userId + ":sql出错：sql:" + sql0);
                     }
                 }
                 catch (Exception ex)
                 {
-                    setError("DS", "ID_" + noData, "RSAKey", "sql出错", "sql:" + sql0);
+                    setError("DS", "ID_" + userId, "RSAKey", "sql出错", "sql:" + sql0);
                     WriteLog.AddErrorLog("WxPayManager-RSAKey", ex);
                 }
             }
@@ -164,27 +164,27 @@ namespace DataRun
                 {
                     strPassword = dt1.Rows[i]["PASSWORD"].ToString();
                     // 增加密匙
-                    string _solt = SecurityManager.GenerateString(16); // 16位密匙
-                    strPassword = SecurityManager.MD5EncryptSalt(strPassword, _solt);
+                    string salt = SecurityManager.GenerateString(16); // 16位密匙
+                    strPassword = SecurityManager.MD5EncryptSalt(strPassword, salt);
 
-                    noData = dt1.Rows[i]["USER_ID"].ToString();
+                    userId = dt1.Rows[i]["USER_ID"].ToString();
                     sql0 = "update T_MANAGER set PASSWORD=:PWD where USER_ID=:USERID";
                     OracleParameter[] pwdParams = new OracleParameter[]
                     {
                         new OracleParameter(":PWD", strPassword),
-                        new OracleParameter(":USERID", noData)
+                        new OracleParameter(":USERID", userId)
                     };
 
                     bool blag = DBHelper.ExecuteNonQuery(sql0, pwdParams);
                     if (!blag)
                     {
-                        setError("DS", "ID" + noData, "DESSalt", "sql出错", "sql:" + sql0);
-                        WriteLog.AddErrorLog("WxPayManager-RSAKey", noData + ":sql出错：sql:" + sql0);
+                        setError("DS", "ID" + userId, "DESSalt", "sql出错", "sql:" + sql0);
+                        WriteLog.AddErrorLog("WxPayManager-RSAKey", userId + ":sql出错：sql:" + sql0);
                     }
                 }
                 catch (Exception ex)
                 {
-                    setError("DS", "ID_" + noData, "RSAKey", "sql出错", "sql:" + sql0);
+                    setError("DS", "ID_" + userId, "RSAKey", "sql出错", "sql:" + sql0);
                     WriteLog.AddErrorLog("WxPayManager-RSAKey", ex);
                 }
             }
@@ -201,26 +201,26 @@ namespace DataRun
             return regex.IsMatch(input);
         }
 
-        private FileInfo[] GetFileList(string yanstr, string file)
+        private FileInfo[] GetFileList(string dirPath, string searchPattern)
         {
             FileInfo[] fileInfo = new FileInfo[0];
-            if (!Directory.Exists(yanstr))
+            if (!Directory.Exists(dirPath))
             {
                 return fileInfo;
             }
-            DirectoryInfo Rootdir = new DirectoryInfo(yanstr);
-            fileInfo = Rootdir.GetFiles(file);
+            DirectoryInfo Rootdir = new DirectoryInfo(dirPath);
+            fileInfo = Rootdir.GetFiles(searchPattern);
             return fileInfo;
         }
 
-        private DirectoryInfo[] GetDirList(string yanstr)
+        private DirectoryInfo[] GetDirList(string dirPath)
         {
-            if (!Directory.Exists(yanstr))
+            if (!Directory.Exists(dirPath))
             {
-                Directory.CreateDirectory(yanstr);
+                Directory.CreateDirectory(dirPath);
             }
 
-            DirectoryInfo Rootdir = new DirectoryInfo(yanstr);
+            DirectoryInfo Rootdir = new DirectoryInfo(dirPath);
             DirectoryInfo[] fileInfo = Rootdir.GetDirectories();
             return fileInfo;
         }
