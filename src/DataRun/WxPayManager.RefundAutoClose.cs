@@ -66,7 +66,7 @@ namespace DataRun
                     return;
                 }
                 DateTime d = Convert.ToDateTime(timeWrite);
-                if (d.AddDays(5) > DateTime.Now)
+                if (d.AddDays(ORDER_REFUND_DAY) > DateTime.Now)
                 {
                     setError("DS","ORDERLIST_ID_"+orderListId, "wx_orderRefund", "退款表中订单自动关闭时间错误", "orderListId" + orderListId+"-----userId：" + userId+"-----shopId：" + shopId);
                     WriteLog.AddErrorLog("wx_orderRefund", "sql出错，该订单商品未达到自动关闭阶段----orderListId:" + orderListId + "-----userId:" + userId + "-----shopId:" + shopId + "------flagReund:" + flagReund + "-----refundLateFlag:" + refundLateFlag);
@@ -203,7 +203,7 @@ namespace DataRun
                     return;
                 }
                 DateTime d = Convert.ToDateTime(dt1.Rows[0]["TIMEWRITE"]);
-                if (d.AddDays(5) > DateTime.Now)
+                if (d.AddDays(ORDER_REFUND_DAY) > DateTime.Now)
                 {
                     setError("DS","ORDERLIST_ID_"+orderListId, "wx_orderRefundCloseSystem", "退款表中订单自动关闭时间错误", "orderListId" + orderListId+"-----userId：" + userId+"-----shopId：" + shopId);
                     WriteLog.AddErrorLog("wx_orderRefund", "sql出错，该订单商品未达到自动关闭阶段----orderListId:" + orderListId + "-----userId:" + userId + "-----shopId:" + shopId + "------flagReund:" + flagReund + "-----");

@@ -34,7 +34,7 @@ namespace DataRun
                     string isType = dt1.Rows[i]["IS_TYPE"].ToString();
 
                     string bodys = "";
-                    string url = host + "/kdi";
+                    string url = host + path;
                     string result = "";
                     HttpWebRequest httpRequest = null;
                     HttpWebResponse httpResponse = null;
@@ -64,7 +64,7 @@ namespace DataRun
                             httpRequest = (HttpWebRequest)WebRequest.Create(url);
                         }
                         httpRequest.Method = method;
-                        httpRequest.Headers.Add("Authorization", "APPCODE " + "YOUR_APPCODE");
+                        httpRequest.Headers.Add("Authorization", "APPCODE " + appcode);
                         if (0 < bodys.Length)
                         {
                             byte[] data = Encoding.UTF8.GetBytes(bodys);
@@ -367,7 +367,7 @@ namespace DataRun
             string secret = WxPayAPI.WxPayConfig.xcxSecret;
             string url = new SettingManager().WeChatApiHost + "/cgi-bin/token?appid=" + appId + "&secret=" + secret + "&grant_type=client_credential";
             HttpWebRequest httpRequest = (HttpWebRequest)WebRequest.Create(url);
-            httpRequest.Method = "GET";
+            httpRequest.Method = method;
             // 获取微信返回的Response  
             using (WebResponse res = httpRequest.GetResponse())
             {
