@@ -249,7 +249,7 @@ namespace DataRun
                     selOrd1.AppendFormat(" or SHOP_ID=:SHOP_ID{0}", j);
                     paramList1.Add(new Oracle.DataAccess.Client.OracleParameter(string.Format(":SHOP_ID{0}", j), dt2.Rows[j]["SHOP_ID"].ToString()));
                 }
-                sql = string.Format($"select cast(AVG(STAR_SP) as decimal(4,3)) as STAR_SP,cast(AVG(STAR_TRAN) as decimal(4,3)) as STAR_TRAN,cast(AVG(STAR_SERVICE) as decimal(4,3)) as STAR_SERVICE,SHOP_ID from DS_EVALUATE where {selOrd1.ToString().Trim(' ', 'o', 'r')} group by SHOP_ID");
+                sql = string.Format($"select cast(AVG(STAR_SP) as decimal(4,3)) as STAR_SP,cast(AVG(STAR_TRAN) as decimal(4,3)) as STAR_TRAN,cast(AVG(STAR_SERVICE) as decimal(4,3)) as STAR_SERVICE,SHOP_ID from DS_EVALUATE where FLAG=1 and ({selOrd1.ToString().Trim(' ', 'o', 'r')}) group by SHOP_ID");
                 DataTable dt3 = DBHelper.ExecuteSelectCommand(sql, paramList1.ToArray());
                 #region 更新店铺星级
                 //查找星级权重

@@ -113,6 +113,7 @@ namespace DataRun
                                     decimal moneyEarningLower = 0M;
                                     decimal moneyAllNo = 0M;
                                     decimal moneyEarningNo = 0M;
+                                    bool skipOrder = false;
                                     allPrice = moneyEarning;
                                     moneyEarning = moneyEarning - moneyAll;
                                     moneyAll = allPrice - moneyWXFee;
@@ -123,7 +124,8 @@ namespace DataRun
                                         if (drshare.Length <= 0)
                                         {
                                             WriteLog.AddErrorLog("WxPayManager-wx_orderShopEarning", "订单健康大使人不存在");
-                                            return;
+                                            skipOrder = true;
+                                            break;
                                         }
                                         string levelHost = drshare[0]["SHARE_MONEY_LEVEL_HOST"].ToString();//当前等级
                                         string isLevel = drshare[0]["IS_LEVEL"].ToString();//是否手动升降级
@@ -139,7 +141,8 @@ namespace DataRun
                                         if (drshare.Length <= 0)
                                         {
                                             WriteLog.AddErrorLog("WxPayManager-wx_orderShopEarning", "订单健康大使计算方法有误");
-                                            return;
+                                            skipOrder = true;
+                                            break;
                                         }
                                         string methodType = drshare[0]["METHOD_TYPE"].ToString();
                                         decimal moneyLast = 0M;
@@ -160,7 +163,8 @@ namespace DataRun
                                         if (drshare.Length <= 0)
                                         {
                                             WriteLog.AddErrorLog("WxPayManager-wx_orderShopEarning", "订单健康大使计算方法有误");
-                                            return;
+                                            skipOrder = true;
+                                            break;
                                         }
                                         string levelTypeOne = string.Empty;
                                         string levelNameOne = GetLevel(drshare, allM + moneyAll, earningM + moneyEarning, ref levelTypeOne);
@@ -221,6 +225,10 @@ namespace DataRun
                                         moneyEarningLower = moneyEarning;
                                         moneyAllNo = 0;
                                         moneyEarningNo = 0;
+                                    }
+                                    if (skipOrder)
+                                    {
+                                        continue;
                                     }
 
                                     //添加分润日志
@@ -346,7 +354,7 @@ namespace DataRun
                 {
                     return;
                 }
-                sqlStr = string.Format("select SHANGPIN_ID,ORDER_ID,FLAGSTATE,SHANGPIN_NUM,GUIGE_RELATION_ID from DS_ORDERLIST where ORDER_ID in ({0})", orderIDs);
+                sqlStr = string.Format("select SHANGPIN_ID,ORDER_ID,FLAGSTATE,SHANGPIN_NUM,GUIGE_RELATION_ID from DS_ORDERLIST where ORDER_ID in (select ID from DS_ORDER where FLAGORDER='2' and TIMEFAHUO<=to_date('{0}','YYYY-MM-DD HH24:MI:SS'))", dayT);
                 DataTable dtOrder = DBHelper.ExecuteSelectCommand(sqlStr);
 
                 string flagState = string.Empty;
@@ -355,7 +363,7 @@ namespace DataRun
                 string shoppingId = string.Empty;
                 string shopId = string.Empty;
                 string methodId = string.Empty;
-                sqlStr = string.Format("select ORDER_ID,IS_SIGN,DELIVERY_STATUS,IS_TRAN_COMPANY from DS_ORDER_TRAN where ORDER_ID in ({0}) and IS_TRAN_COMPANY=1", orderIDs);
+                sqlStr = string.Format("select ORDER_ID,IS_SIGN,DELIVERY_STATUS,IS_TRAN_COMPANY from DS_ORDER_TRAN where ORDER_ID in (select ID from DS_ORDER where FLAGORDER='2' and TIMEFAHUO<=to_date('{0}','YYYY-MM-DD HH24:MI:SS')) and IS_TRAN_COMPANY=1", dayT);
                 DataTable DataTranOrder = DBHelper.ExecuteSelectCommand(sqlStr);
                 for (int i = 0; i < dt.Rows.Count; i++)
                 {
@@ -415,7 +423,7 @@ namespace DataRun
                         int result = DBHelper.ExecuteNonQueryNum(lstBuilder);
                         if (result <= 0)
                         {
-                            setError("DS", "ORDER_ID_" + userId, "Order_UserConfirm", "一段时间后，后台用户默认确认收货，sql运行失败", sb.ToString());
+                            setError("DS", "ORDER_ID_" + orderId, "Order_UserConfirm", "一段时间后，后台用户默认确认收货，sql运行失败", sb.ToString());
                             WriteLog.AddErrorLog("WxPayManager-Order_UserConfirm", orderId + "数据库操作失败,sql:" + sb.ToString());
                         }
                     }

@@ -171,7 +171,7 @@ namespace DataRun
                 string ORDER_ID_strs = sb_ORDER_ID.ToString().TrimEnd(',');
                 if (!string.IsNullOrEmpty(ORDER_ID_strs))
                 {
-                    sql = string.Format("select ID,ORDER_ID,FLAGAFTER from DS_ORDERLIST where ORDER_ID in ({0})", ORDER_ID_strs);
+                    sql = "select ID,ORDER_ID,FLAGAFTER from DS_ORDERLIST where ORDER_ID in (select ID from DS_ORDER where FLAGAFTER='0' and FLAGORDER in('3','6'))";
                     dt = DBHelper.ExecuteSelectCommand(sql);
                     var dv = dt.DefaultView;
                     var dtOrder_ID = dv.ToTable(true, "ORDER_ID");

@@ -141,13 +141,24 @@ namespace DataRun.Tests
         public void Order_UserConfirmConfirmsOldShippedOrders()
         {
             Exec(@"insert into DS_PARAM_DATE_AUTO_CONFIRM values (10, 1);
-                   insert into DS_ORDER (ID, USER_ID, SHOP_ID, FLAGORDER, TIMEFAHUO) values (100, 5, 3, 2, localtimestamp - interval '11 days'), (101, 5, 3, 2, localtimestamp - interval '11 days'), (102, 5, 3, 2, localtimestamp), (103, 5, 3, 2, localtimestamp - interval '11 days');
-                   insert into DS_ORDERLIST (ID, ORDER_ID, USER_ID, SHANGPIN_ID, GUIGE_RELATION_ID, FLAGSTATE) values (200, 100, 5, 9, '4', 3), (201, 101, 5, 9, '4', 0), (202, 102, 5, 9, '4', 3), (203, 103, 5, 9, '4', 3);
-                   insert into DS_ORDER_TRAN (ORDER_ID, TRAN_NO, IS_TRAN_COMPANY, IS_SIGN) values (100, 'SF1', 1, 1), (103, 'SF3', 1, 0)");
+                   insert into DS_ORDER (ID, USER_ID, SHOP_ID, FLAGORDER, TIMEFAHUO) values (100, 5, 3, 2, localtimestamp - interval '11 days'), (101, 5, 3, 2, localtimestamp - interval '11 days'), (102, 5, 3, 2, localtimestamp), (103, 5, 3, 2, localtimestamp - interval '11 days'), (104, 5, 3, 2, localtimestamp - interval '11 days');
+                   insert into DS_ORDERLIST (ID, ORDER_ID, USER_ID, SHANGPIN_ID, GUIGE_RELATION_ID, FLAGSTATE) values (200, 100, 5, 9, '4', 3), (201, 101, 5, 9, '4', 0), (202, 102, 5, 9, '4', 3), (203, 103, 5, 9, '4', 3), (204, 104, 5, 9, '4', 3);
+                   insert into DS_ORDER_TRAN (ORDER_ID, TRAN_NO, IS_TRAN_COMPANY, IS_SIGN) values (100, 'SF1', 1, 1), (103, 'SF3', 1, 0);
+                   -- the database refuses the evaluation of order 104, which is reported under the order
+                   create or replace function REFUSE() returns trigger language plpgsql as $$ begin if new.ORDER_ID = 104 then raise exception 'refused'; end if; return new; end $$;
+                   create or replace trigger REFUSE before insert on DS_EVALUATE for each row execute function REFUSE()");
 
-            Run("Order_UserConfirm");
+            try
+            {
+                Run("Order_UserConfirm");
+            }
+            finally
+            {
+                Exec("drop trigger REFUSE on DS_EVALUATE; drop function REFUSE()");
+            }
 
-            Assert.Equal("100:3/1,101:2/0,102:2/0,103:2/0", Scalar("select string_agg(ID || ':' || FLAGORDER || '/' || IS_SYSTEM_CONFIRM, ',' order by ID) from DS_ORDER"));
+            Assert.Equal("ORDER_ID_104", Scalar("select string_agg(ERRORSIGN, ',') from ALL_ERRORLOG"));
+            Assert.Equal("100:3/1,101:2/0,102:2/0,103:2/0,104:2/0", Scalar("select string_agg(ID || ':' || FLAGORDER || '/' || IS_SYSTEM_CONFIRM, ',' order by ID) from DS_ORDER"));
             Assert.Equal("100", Scalar("select string_agg(ORDER_ID::text, ',') from DS_EVALUATE where USER_ID = 5 and SHANGPIN_ID = 9 and GUIGE_RELATION_ID = '4'"));
             Assert.Equal("1", Scalar("select count(*) from DS_ORDERLIST where TIMECOMPLETE is not null"));
         }
@@ -159,6 +170,8 @@ namespace DataRun.Tests
                    insert into DS_USER (ID, IS_SHARE, SHARE_MONEY_LEVEL_HOST) values (10000000, 1, 1), (100000001234, 1, 1);
                    insert into BRANCH (BRANCH_ID, EARNINGCASH) values (3, 0);
                    insert into DS_ORDER (ID, SHOP_ID, USER_ID, ALLPRICE, FLAGPAYMENT, TRANSPORTPRICE, IS_SHARE, SUPPLY_PRICE, METHOD_ID, GROUP_FLAG, GROUP_ORDER_ID, GROUP_USER_ID, TIMEPAYMENT, FLAGAFTER, FLAGSHOP) values
+                       (98, 3, 100000005678, 100, 'DS_wxxcx', 10, 1, 60, 1, 1, -1, null, localtimestamp, 4, 0),
+                       (99, 3, 100000001234, 100, 'DS_wxxcx', 10, 1, 60, 2, 1, -1, null, localtimestamp, 4, 0),
                        (100, 3, 100000001234, 100, 'DS_wxxcx', 10, 1, 60, 1, 1, -1, null, localtimestamp, 4, 0),
                        (101, 3, 100000001234, 50, 'DS_wxapp', 0, 1, 30, 1, 2, 77, 10000000, localtimestamp, 4, 0);
                    insert into DS_ORDERLIST (ID, ORDER_ID, SHANGPIN_NUM) values (201, 101, 2);
@@ -166,7 +179,8 @@ namespace DataRun.Tests
 
             Run("wx_orderShopEarning");
 
-            Assert.Equal("1,1", Scalar("select string_agg(FLAGSHOP::text, ',' order by ID) from DS_ORDER"));
+            // order 98's buyer is not a user and order 99's share method has no row: both wait, the later orders are credited
+            Assert.Equal("0,0,1,1", Scalar("select string_agg(FLAGSHOP::text, ',' order by ID) from DS_ORDER"));
             Assert.Equal("90.00", Scalar("select EARNINGCASH from BRANCH"));
             Assert.Equal("60.00,30.00", Scalar("select string_agg(CASH_FEE::text, ',' order by ORDER_ID) from DS_WARTER_SHOP"));
             Assert.Equal("10000000:5.00,100000001234:9.00", Scalar("select string_agg(ID || ':' || SHARE_MONEY, ',' order by ID) from DS_USER"));
@@ -247,7 +261,7 @@ namespace DataRun.Tests
         {
             Exec(@"insert into DS_PARAM_STAR_WEIGHT values (2, 1, 1, 1);
                    insert into DS_SHANGPIN (ID) values (9); insert into BRANCH (BRANCH_ID) values (3);
-                   insert into DS_EVALUATE (ID, SHANGPIN_ID, SHOP_ID, FLAG, STAR_SP, STAR_TRAN, STAR_SERVICE) values (1, 9, 3, 1, 5, 4, 3), (2, 9, 3, 1, 4, 4, 3), (3, 9, 5, 0, 1, 1, 1)");
+                   insert into DS_EVALUATE (ID, SHANGPIN_ID, SHOP_ID, FLAG, STAR_SP, STAR_TRAN, STAR_SERVICE) values (1, 9, 3, 1, 5, 4, 3), (2, 9, 3, 1, 4, 4, 3), (3, 9, 5, 0, 1, 1, 1), (4, 9, 3, 0, 1, 1, 1)");
 
             Run("CaculateStar");
 
