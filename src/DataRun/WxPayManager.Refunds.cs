@@ -286,7 +286,7 @@ namespace DataRun
 
         public void wx_orderRefundConfirmALL()
         {
-            string ORDERLIST_ID = string.Empty;
+            string payId = string.Empty;
             try
             {
                 //查询待全额退款的付款记录
@@ -297,7 +297,7 @@ namespace DataRun
                 {
                     try
                     {
-                        string payId = dt.Rows[i]["ID"].ToString();
+                        payId = dt.Rows[i]["ID"].ToString();
                         //总交易号
                         string payTransactionId = dt.Rows[i]["TRANSACTIONID"].ToString();
                         string payTradeno = dt.Rows[i]["TRADENO"].ToString();
@@ -325,15 +325,15 @@ namespace DataRun
                             }
                             if (refund_dt.Rows[0]["return_code"].ToString() != "SUCCESS")
                             {
-                                setError("DS", "ORDERLIST_ID_" + ORDERLIST_ID, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + refund_dt.Rows[0]["return_msg"].ToString());
-                                WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款时报错：orderListId:" + ORDERLIST_ID + "--------" + refund_dt.Rows[0]["return_msg"].ToString());
+                                setError("DS", "PAYMENT_ID_" + payId, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + refund_dt.Rows[0]["return_msg"].ToString());
+                                WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款时报错：payId:" + payId + "--------" + refund_dt.Rows[0]["return_msg"].ToString());
                                 continue;
                             }
                             if (refund_dt.Rows[0]["result_code"].ToString() != "SUCCESS")
                             {
                                 string err_code_des = refund_dt.Rows[0]["err_code_des"].ToString();
-                                setError("DS", "ORDERLIST_ID_" + ORDERLIST_ID, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + err_code_des);
-                                WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款时报错：orderListId:" + ORDERLIST_ID + "------" + err_code_des);
+                                setError("DS", "PAYMENT_ID_" + payId, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + err_code_des);
+                                WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款时报错：payId:" + payId + "------" + err_code_des);
                                 continue;
                             }
                             refundIdWx = refund_dt.Rows[0]["refund_id"].ToString();
@@ -357,8 +357,8 @@ namespace DataRun
                                 string msg = return_json["msg"].ToString();
                                 string sub_code = return_json["sub_code"].ToString();
                                 string sub_msg = return_json["sub_msg"].ToString();
-                                setError("DS", "ORDERLIST_ID_" + ORDERLIST_ID, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + msg + "-" + sub_code + "-" + sub_msg);
-                                WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款时报错：orderListId:" + ORDERLIST_ID + "------" + msg + "-" + sub_code + "-" + sub_msg);
+                                setError("DS", "PAYMENT_ID_" + payId, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + msg + "-" + sub_code + "-" + sub_msg);
+                                WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款时报错：payId:" + payId + "------" + msg + "-" + sub_code + "-" + sub_msg);
                                 continue;
                             }
                             refundIdWx = return_json["trade_no"].ToString();
@@ -370,7 +370,7 @@ namespace DataRun
                         }
                         else
                         {
-                            setError("DS", "ORDERLIST_ID_" + ORDERLIST_ID, "wx_orderRefundConfirm", "退款失败", "退款失败原因-类型出错：flagPayment：" + flagPayment);
+                            setError("DS", "PAYMENT_ID_" + payId, "wx_orderRefundConfirm", "退款失败", "退款失败原因-类型出错：flagPayment：" + flagPayment);
                             WriteLog.AddErrorLog("WxPayManager-orderConfirm", "退款失败原因-类型出错：flagPayment：" + flagPayment);
                             continue;
                         }
@@ -402,21 +402,21 @@ namespace DataRun
                             if (num <= 0)
                             {//二次sql运行失败
                                 string errorSql = string.Join(";", sqlList);
-                                setError("DS", "ORDERLIST_ID_" + ORDERLIST_ID, "wx_orderRefundConfirm", "退款成功，sql运行失败", errorSql);
+                                setError("DS", "PAYMENT_ID_" + payId, "wx_orderRefundConfirm", "退款成功，sql运行失败", errorSql);
                                 WriteLog.AddErrorLog("wx_orderRefundConfirm", "退款成功，sql运行失败，请及时处理：" + errorSql);
                             }
                         }
                     }
                     catch (Exception ex)
                     {
-                        setError("DS", "ORDERLIST_ID_" + ORDERLIST_ID, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + ex.ToString());
+                        setError("DS", "PAYMENT_ID_" + payId, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + ex.ToString());
                         WriteLog.AddErrorLog("WxPayManager-orderConfirm", ex);
                     }
                 }
             }
             catch (Exception ex)
             {
-                setError("DS", "ORDERLIST_ID_" + ORDERLIST_ID, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + ex.ToString());
+                setError("DS", "PAYMENT_ID_" + payId, "wx_orderRefundConfirm", "退款失败", "退款失败原因：" + ex.ToString());
                 WriteLog.AddErrorLog("WxPayManager-orderConfirm", ex);
             }
         }

@@ -188,6 +188,18 @@ namespace DataRun.Tests
         }
 
         [Fact]
+        public void AFailedFullRefundIsReportedUnderItsPayment()
+        {
+            // no Alipay account for payment 302, and no way to refund the balance payment 304
+            Exec(Orders + "update DS_BILLPAYMENT set FLAGCONFIRM = 2, USER_ID = 5 where ID in (302, 304)");
+
+            Run("wx_orderRefundConfirmALL");
+
+            Assert.Equal("PAYMENT_ID_302,PAYMENT_ID_304", Scalar("select string_agg(ERRORSIGN, ',' order by ERRORSIGN) from ALL_ERRORLOG where ERRORMSG = '退款失败'"));
+            Assert.Equal("0,0", Scalar("select string_agg(FLAGREFUND::text, ',') from DS_BILLPAYMENT where ID in (302, 304)"));
+        }
+
+        [Fact]
         public void DS_CashPaysAnApprovedWithdrawalOnce()
         {
             Exec("insert into DS_BILLCASH (USERID, TRADENO, BANKNO, TRUENAME, FEE, FLAGPAYMENT, FLAGAPPROVED, FLAGPAYBANK, FLAGCASH) values (5, 'C1', '6222', '张三', 50.50, 'DS_wxxcx', 1, 0, 'WeChat')");
