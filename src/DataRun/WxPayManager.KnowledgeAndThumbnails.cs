@@ -527,7 +527,7 @@ namespace DataRun
                             DirectoryInfo[] dirYear = GetDirList(videoPath + videoDirName + dir[i].Name);
                             for (int j = 0; j < dirYear.Length; j++)
                             {
-                                if (Convert.ToInt32(dirYear[j].Name) >= Convert.ToInt32(maxTime.Year.ToString() + maxTime.Month.ToString()))
+                                if (Convert.ToInt32(dirYear[j].Name) >= Convert.ToInt32(maxTime.ToString("yyyyMM")))
                                 {
                                     DirectoryInfo[] dirMonth = GetDirList(videoPath + videoDirName + dir[i].Name + "/" + dirYear[j].Name);
                                     if (dirMonth.Length > 0)
@@ -543,7 +543,7 @@ namespace DataRun
                     }
                     else//年月文件夹
                     {
-                        if (Convert.ToInt32(dir[i].Name) >= Convert.ToInt32(maxTime.Year.ToString() + maxTime.Month.ToString()))
+                        if (Convert.ToInt32(dir[i].Name) >= Convert.ToInt32(maxTime.ToString("yyyyMM")))
                         {
                             videoImg(dir[i].Name, videoPath + videoDirName + dir[i].Name + "/", videoPath + imgDirName + dir[i].Name + "/", maxTime, timeIni);
                         }
@@ -647,9 +647,10 @@ namespace DataRun
                 //截取图片
                 PictureCut.MakeThumbnail(filePathCut, dirImgPath, 300, 300);
 
-                if (DateTime.Now >= maxTime)
+                DateTime videoDay = DateTime.ParseExact(Path.GetFileName(filePath).Substring(0, 8), "yyyyMMdd", System.Globalization.CultureInfo.CurrentCulture);
+                if (videoDay >= maxTime)
                 {
-                    ini.SetValue("Path", timeIni, DateTime.Now.ToString("yyyy-MM-dd 00:00:00"));
+                    ini.SetValue("Path", timeIni, videoDay.ToString("yyyy-MM-dd 00:00:00"));
                 }
             }
         }
@@ -730,7 +731,7 @@ namespace DataRun
             catch (Exception ex)
             {
                 output = null;
-                error = null;
+                error = ex.Message;
             }
 
         }

@@ -42,12 +42,12 @@ namespace DataRun
                      };
 
                      ZipRecursion(targetFile, archive);
-                     FileStream fs = new FileStream(zipFile, FileMode.Create, FileAccess.Write);
-                     archive.SaveTo(fs, options);
+                     using (FileStream fs = new FileStream(zipFile, FileMode.Create, FileAccess.Write))
+                     {
+                         archive.SaveTo(fs, options);
+                     }
 
                      archive.Entries.Clear();// 清除压缩的缓
-                     fs.Close();
-                     fs.Dispose();
                      GC.Collect();// (垃圾回收)，强制系统清除文件缓存
                  }
              }

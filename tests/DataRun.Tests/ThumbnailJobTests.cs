@@ -78,6 +78,22 @@ namespace DataRun.Tests
         }
 
         [Fact]
+        public void CatchImageGoesOnFromTheLastVideoItDid()
+        {
+            // a run stopped after the video of the 1st of last month, before the one of the 2nd
+            DateTime first = DateTime.Today.AddDays(1 - DateTime.Today.Day).AddMonths(-1);
+            ini.SetValue("Path", "MaxTimeBranch", first.ToString("yyyy-MM-dd 00:00:00"));
+            Video(first.ToString("yyyyMM"), first.ToString("yyyyMMdd") + "_a.mp4");
+            Run("CatchImage");
+            Video(first.ToString("yyyyMM"), first.AddDays(1).ToString("yyyyMMdd") + "_b.mp4");
+
+            Run("CatchImage");
+
+            Assert.True(File.Exists(Thumbnail(first.ToString("yyyyMM"), first.AddDays(1).ToString("yyyyMMdd") + "_b.jpg")));
+            Assert.Equal(first.AddDays(1).ToString("yyyy-MM-dd 00:00:00"), ini.GetValue("Path", "MaxTimeBranch"));
+        }
+
+        [Fact]
         public void CatchImageSkipsThumbnailedAndUnreadableVideos()
         {
             Video(month, today + "_done.mp4");
@@ -104,6 +120,11 @@ namespace DataRun.Tests
 
             Assert.Equal("输出\n", output);
             Assert.Equal("error\n", error);
+
+            // a program that cannot be started says why
+            new WxPayManager().ExecuteCommand(Path.Combine(root, "missing.sh"), out output, out error);
+            Assert.Null(output);
+            Assert.False(string.IsNullOrEmpty(error));
         }
 
         [Fact]
