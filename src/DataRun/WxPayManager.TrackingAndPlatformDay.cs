@@ -82,9 +82,12 @@ namespace DataRun
                             httpResponse = (HttpWebResponse)ex.Response;
                         }
 
-                        Stream st = httpResponse.GetResponseStream();
-                        StreamReader reader = new StreamReader(st, Encoding.GetEncoding("utf-8"));
-                        result = reader.ReadToEnd();
+                        using (httpResponse)
+                        using (Stream st = httpResponse.GetResponseStream())
+                        using (StreamReader reader = new StreamReader(st, Encoding.GetEncoding("utf-8")))
+                        {
+                            result = reader.ReadToEnd();
+                        }
                     }
 
                     TranReturn tc = Newtonsoft.Json.JsonConvert.DeserializeObject<TranReturn>(result);

@@ -53,7 +53,11 @@ namespace Mydb
             {
                 conn.Open();
                 DataTable dt = new DataTable();
-                new OracleDataAdapter(CreateCommand(conn, sql, parameters)).Fill(dt);
+                using (OracleCommand cmd = CreateCommand(conn, sql, parameters))
+                using (OracleDataAdapter adapter = new OracleDataAdapter(cmd))
+                {
+                    adapter.Fill(dt);
+                }
                 return dt;
             }
         }
@@ -66,8 +70,11 @@ namespace Mydb
             using (OracleConnection conn = new OracleConnection(ConnectionString))
             {
                 conn.Open();
-                object value = CreateCommand(conn, sql, null).ExecuteScalar();
-                return value == null || value == DBNull.Value ? string.Empty : value.ToString();
+                using (OracleCommand cmd = CreateCommand(conn, sql, null))
+                {
+                    object value = cmd.ExecuteScalar();
+                    return value == null || value == DBNull.Value ? string.Empty : value.ToString();
+                }
             }
         }
 

@@ -130,7 +130,7 @@ namespace Oracle.DataAccess.Client
         }
     }
 
-    public class OracleCommand
+    public class OracleCommand : IDisposable
     {
         private readonly OracleConnection connection;
 
@@ -174,9 +174,14 @@ namespace Oracle.DataAccess.Client
             }
             return command;
         }
+
+        // holds nothing between calls: each call makes and disposes its own NpgsqlCommand
+        public void Dispose()
+        {
+        }
     }
 
-    public class OracleDataAdapter
+    public class OracleDataAdapter : IDisposable
     {
         private readonly OracleCommand command;
 
@@ -198,6 +203,11 @@ namespace Oracle.DataAccess.Client
                 column.ColumnName = column.ColumnName.ToUpperInvariant();
             }
             return dataTable.Rows.Count;
+        }
+
+        // holds nothing between calls: Fill makes and disposes its own NpgsqlCommand
+        public void Dispose()
+        {
         }
     }
 
